@@ -12,7 +12,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
 {
     #region SavePackage
 
-    public async Task<APIResult> SavePackage(object? obj)
+    public Task<APIResult> SaveProject(object? obj) => Run(nameof(SaveProject), async () =>
     {
         SaveProjectModel? t = VideoStudioJson.Read<SaveProjectModel>(obj)
             ?? throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID);
@@ -37,7 +37,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
 
         ProjectScope project = await RequireProject(t.Id);
         await RequireUnlocked(project);
-        CheckVersion(project, t.Version);
+        CheckVersion(project, t.Version, false);
 
         Dictionary<string, object?> changes =
             new Dictionary<string, object?>();
@@ -112,7 +112,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
                 },
                 null,
                 "");
-    }
+    });
 
     #endregion
 }

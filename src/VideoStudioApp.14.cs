@@ -3,8 +3,6 @@ using Dorravel.Workspace.Abstractions.Providers.Database;
 using Dorravel.Workspace.App.VideoStudio.Helpers;
 using Dorravel.Workspace.App.VideoStudio.Interfaces;
 using Dorravel.Workspace.App.VideoStudio.Models;
-using Dorravel.Workspace.App.VideoStudio.Normalization;
-using Dorravel.Workspace.App.VideoStudio.Services;
 
 namespace Dorravel.Workspace.App.VideoStudio
 {
@@ -15,7 +13,7 @@ namespace Dorravel.Workspace.App.VideoStudio
             var textHash = entry.GetValueOrDefault("textHash") as string ?? "";
             if (VideoStudioJson.ToGuid(entry.GetValueOrDefault("lineId")) is {} lineId)
             {
-                var line = (await Query("OBROVIK_APP_VIDEO_STUDIO_VOICE_LINES", new List<DatabaseQuerySearchItem> { Eq("Id", lineId), InProject(project) }))
+                var line = (await Query("HWS_APP_VIDEO_STUDIO_VOICE_LINES", new List<DatabaseQuerySearchItem> { Eq("Id", lineId), InProject(project) }))
                     .FirstOrDefault();
                 // Reuse the stored line when the hashes match, or, for a line that is not an asset
                 // line, when text and voice both match; a line with no stored voice counts as
@@ -30,7 +28,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                         await GenerateLine(project, line, projectVoice);
                         // Reload so the returned asset and duration come from the row after
                         // generation.
-                        line = await FindRow("OBROVIK_APP_VIDEO_STUDIO_VOICE_LINES", lineId);
+                        line = await FindRow("HWS_APP_VIDEO_STUDIO_VOICE_LINES", lineId);
                     }
                     return (GuidOf(line, "AudioAsset")!.Value, Num(line, "Duration", 0));
                 }
@@ -44,7 +42,7 @@ namespace Dorravel.Workspace.App.VideoStudio
             var assetId = await InsertAsset(project.Id, null, new AssetInfo
             {
                 Kind = "AUDIO", Format = audio.Format, MimeType = audio.MimeType, DurationSeconds = audio.Duration
-            }, audio.Bytes, "VOICE", "voice-render-" + textHash[..8] + "." + audio.Format.ToLowerInvariant());
+            }, audio.Bytes, "VOICE", "voice-render-" + textHash[..8] + "." + audio.Format.ToLowerInvariant(), null, project.UserId);
             return (assetId, audio.Duration);
         }
     }

@@ -13,8 +13,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using static Dorravel.Workspace.App.VideoStudio.Constants.TimelineSchema;
-using static Dorravel.Workspace.App.VideoStudio.Constants.ValidationSchema;
-using static Dorravel.Workspace.App.VideoStudio.Constants.VideoStudioStatus;
 using Row = System.Collections.Generic.Dictionary<string, object>;
 using static Dorravel.Workspace.App.VideoStudio.Constants.VideoFormats;
 
@@ -29,7 +27,7 @@ namespace Dorravel.Workspace.App.VideoStudio
         /// graph only when its hash is current — a line edited after its speech counts as
         /// pending until the speech is regenerated. The document is what the renderer consumes.
         /// </summary>
-        private async Task<Snapshot> Compile(ProjectScope project, string kind, double? stillAt)
+        private async Task<Snapshot> BuildSnapshot(ProjectScope project, string kind, double? stillAt)
         {
             var problems = new List<string>();
             var assets = await UsableAssets(project);

@@ -146,7 +146,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
                 throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID, $"Text: 1 to {MaxSampleLength} characters");
             }
 
-            var voice = await CheckedVoice(input.Voice ?? "")
+            var voice = await CheckedVoice(input.Voice ?? "", null)
                         ?? throw Fail(ErrorCodes.Get().VideoStudioApp().VOICE_REQUIRED, "");
             // Without a glossary, the text is spoken exactly as given.
             var pronounce = string.IsNullOrWhiteSpace(input.GlossaryId)

@@ -134,7 +134,7 @@ namespace Dorravel.Workspace.App.VideoStudio
             {
                 [VideoStudioFields.Project] = project.Id,
                 [VideoStudioFields.User] = memberId
-            }, createdBy: project.UserId);
+            }, userId: project.UserId);
 
             // The full member list is returned so the client can redraw it without a second call.
             return SuccessCodes.Get().VideoStudioApp().MEMBER_ADDED.GetAPIResult(await MembersOf(project.Id));
@@ -180,7 +180,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                 [VideoStudioFields.Email] = email,
                 [VideoStudioFields.ExpiresAt] = DateTime.UtcNow.Add(VideoStudioInvites.Lifetime),
                 [VideoStudioFields.InvitedBy] = project.UserId
-            }, createdBy: project.UserId);
+            }, userId: project.UserId);
 
             return SuccessCodes.Get().VideoStudioApp().INVITE_SENT.GetAPIResult(await InvitesOf(project.Id));
         });
@@ -222,7 +222,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                 {
                     [VideoStudioFields.Project] = projectId,
                     [VideoStudioFields.User] = userId
-                }, createdBy: userId);
+                }, userId: userId);
             await DeleteInvite(inviteId);
             return input.Accept
                 ? SuccessCodes.Get().VideoStudioApp().INVITE_ACCEPTED.GetAPIResult(new Dictionary<string, object?> { ["ProjectId"] = projectId })

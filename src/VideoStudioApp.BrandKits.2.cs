@@ -11,7 +11,7 @@ namespace Dorravel.Workspace.App.VideoStudio;
 
 public partial class VideoStudioApp
 {
-    private async Task<APIResult> DuplicateBrandKit(object obj)
+    public Task<APIResult> DuplicateBrandKit(object obj) => Run(nameof(DuplicateBrandKit), async () =>
     {
         await this.RequireManager();
         var userId = await this.RequireUser();
@@ -137,5 +137,5 @@ public partial class VideoStudioApp
         return Abstractions.Core.SuccessCodes.Get().VideoStudioApp().BRAND_KIT_DUPLICATED.GetAPIResult(
             new Dictionary<string, object?> { ["Id"] = newKitId }
         );
-    }
+    });
 }

@@ -141,36 +141,6 @@ public partial class VideoStudioApp
         return SuccessCodes.Get().VideoStudioApp().BRAND_KIT_SAVED.GetAPIResult(new Dictionary<string, object?> { ["Id"] = id });
     });
 
-    /// <summary>Copies a kit (palette, logo, fonts) under a new name, for a second brand.</summary>
-    public Task<APIResult> DuplicateBrandKit(object? obj) => Run(nameof(DuplicateBrandKit), async () =>
-    {
-        await RequireManager();
-        var userId = await RequireUser();
-        var input = VideoStudioJson.Read<DuplicateBrandKitModel>(obj) ?? throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID);
-        var sourceId = await RequireBrandKitId(input.BrandKitId);
-        var source = await FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", sourceId)!;
-
-        // The requested name or the default is made unique rather than refused on a clash.
-        var name = await UniqueName("HWS_APP_VIDEO_STUDIO_BRAND_KITS", Name(input.Name, "Brand kit copy"), null);
-        // The copy points at the same logo and glossary rows rather than copying them, and is
-        // always active whatever the source's state.
-        var data = new Dictionary<string, object?>
-        {
-            ["Name"] = name,
-            ["Colors"] = Text(source!, "Colors"),
-            ["Fonts"] = Text(source!, "Fonts"),
-            ["Palette"] = Text(source!, "Palette"),
-            ["Typography"] = Text(source!, "Typography"),
-            ["Foundations"] = Text(source!, "Foundations"),
-            ["DefaultVoice"] = Text(source!, "DefaultVoice"),
-            ["LogoAsset"] = GuidOf(source!, "LogoAsset"),
-            ["Glossary"] = GuidOf(source!, "Glossary"),
-            ["IsActive"] = true,
-        };
-        var id = await Insert("HWS_APP_VIDEO_STUDIO_BRAND_KITS", data, userId);
-        return SuccessCodes.Get().VideoStudioApp().BRAND_KIT_SAVED.GetAPIResult(new Dictionary<string, object?> { ["Id"] = id });
-    });
-
     /// <summary>Deletes a kit, its logo and its brand fonts; refuses when projects still use it.</summary>
     public Task<APIResult> DeleteBrandKit(object? obj) => Run(nameof(DeleteBrandKit), async () =>
     {

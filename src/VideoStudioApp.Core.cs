@@ -95,7 +95,7 @@ public partial class VideoStudioApp
             // Missing input falls back to an empty model, so RequireProject receives its default
             // id.
             var input = VideoStudioJson.Read<ProjectIdModel>(obj) ?? new ProjectIdModel();
-            var project = await RequireProject(input.ProjectId, requireManager: false);
+            var project = await RequireProject(input.ProjectId, manage: false);
 
             var result = await ProjectView(project);
 
@@ -179,7 +179,7 @@ public partial class VideoStudioApp
         {
             var input = VideoStudioJson.Read<DuplicateProjectModel>(obj) ?? new DuplicateProjectModel();
             // Access to the source project is checked first, then the caller's manager role.
-            var source = await RequireProject(input.ProjectId, requireManager: false);
+            var source = await RequireProject(input.ProjectId, manage: false);
             await RequireManager();
 
             // An explicit target format wins; otherwise the source's format is kept.
@@ -339,7 +339,7 @@ public partial class VideoStudioApp
         {
             var input = VideoStudioJson.Read<DeleteProjectModel>(obj) ?? new DeleteProjectModel();
             // Deleting requires the manager role, unlike loading.
-            var project = await RequireProject(input.Id, requireManager: true);
+            var project = await RequireProject(input.Id, manage: true);
 
             // Cancel in-flight renders so the worker drops them.
             var renders = await Query("HWS_APP_VIDEO_STUDIO_RENDER_JOBS", new List<DatabaseQuerySearchItem> { InProject(project) });

@@ -27,7 +27,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                 SaveVoiceLinesModel input = VideoStudioJson.Read<SaveVoiceLinesModel>(obj) ?? throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID, "");
                 ProjectScope project = await RequireProject(input.ProjectId);
                 await RequireUnlocked(project);
-                CheckVersion(project, input.Version);
+                CheckVersion(project, input.Version, false);
                 // A missing list is an error, while an empty list is accepted and clears all
                 // lines.
                 List<VoiceLineInput> lines = input.Lines ?? throw Fail(ErrorCodes.Get().VideoStudioApp().REQUIRED_FIELD_MISSING, nameof(input.Lines));

@@ -60,7 +60,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                         throw Fail(ErrorCodes.Get().VideoStudioApp().TOPIC_NOT_VALID, topic);
                 }
 
-                await RequireProject(projectId, userId, write: false);
+                await RequireProject(projectId, userId, manage: false);
                 return SuccessCodes.Get().VideoStudioApp().SUBSCRIBED.GetAPIResult(new Dictionary<string, object?>
                 {
                     ["Topic"] = topic
@@ -110,7 +110,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                         complete = false;
                         break;
                     }
-                    var (assetId, seconds) = await AudioForEntry(project, entry, projectVoice);
+                    var (assetId, seconds) = await EnsureLineAudio(entry, project, projectVoice);
                     // Entries are changed in place inside the snapshot, so both the success and
                     // the failure path persist every entry voiced so far.
                     entry["assetId"] = assetId.ToString();
@@ -313,7 +313,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                 var requeued = 0;
                 var failed = 0;
 
-                var waiting = await Query("HWS_APP_VIDEO_STUDIO_RENDER_JOBS", search: new List<DatabaseQuerySearchItem>
+                var waiting = await Query("HWS_APP_VIDEO_STUDIO_RENDER_JOBS", conditions: new List<DatabaseQuerySearchItem>
                 {
                     Eq("Status", "QUEUED"),
                     Eq("Step", "VOICE")
@@ -344,7 +344,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                     await Publish(voicedRow);
                 }
 
-                var rendering = await Query("HWS_APP_VIDEO_STUDIO_RENDER_JOBS", search: new List<DatabaseQuerySearchItem>
+                var rendering = await Query("HWS_APP_VIDEO_STUDIO_RENDER_JOBS", conditions: new List<DatabaseQuerySearchItem>
                 {
                     Eq("Status", "RENDERING")
                 });

@@ -33,7 +33,7 @@ namespace Dorravel.Workspace.App.VideoStudio.Helpers
         /// Any CLR payload value (string, number, bool, dictionary, list, null, or an
         /// existing JsonElement) as a detached JsonElement.
         /// </summary>
-        public static JsonElement ToElement(object obj)
+        public static JsonElement ToElement(this object obj)
         {
             // Each branch clones, so the returned element does not depend on the lifetime of a
             // JsonDocument.
@@ -48,7 +48,7 @@ namespace Dorravel.Workspace.App.VideoStudio.Helpers
         /// <summary>
         /// Deserialise a payload value into a strongly-typed request object.
         /// </summary>
-        public static T Read<T>(object obj)
+        public static T Read<T>(this object obj)
         {
             try
             {
@@ -140,7 +140,7 @@ namespace Dorravel.Workspace.App.VideoStudio.Helpers
             return value;
         }
 
-        public static string Serialize(object value) => JsonSerializer.Serialize(value, Options);
+        public static string Serialize(this object value) => JsonSerializer.Serialize(value, Options);
 
         /// <summary>
         /// Turn a folder data payload into a list of row dictionaries:
@@ -415,7 +415,7 @@ namespace Dorravel.Workspace.App.VideoStudio.Helpers
         }
 
         // Case-insensitive object property lookup for analysis output.
-        public static string Prop(JsonElement element, string name)
+        public static string Prop(this JsonElement element, string name)
         {
             // EnumerateObject throws InvalidOperationException when element is not a JSON object.
             // The first matching name wins, and a non-string value gives null rather than its
