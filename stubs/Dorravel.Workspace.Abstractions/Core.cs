@@ -143,7 +143,6 @@ public interface IComponentActions
 
 public enum DorravelWorkspaceProviderType
 {
-    Database,
     Storage,
 }
 

@@ -48,8 +48,8 @@ public class StandInHost : IComponentContext, IComponentActions, IRealtimePublis
             [database.GetRecords] = data => Database.GetRecords(As<GetRecordsModel>(data)),
             [database.InsertRecord] = data => Database.Insert(As<InsertRecordModel>(data)),
             [database.UpdateRecordById] = data => Database.Update(As<UpdateRecordByIdModel>(data)),
-            [database.DeleteRecordById] = data => As<DeleteRecordByIdModel>(data) is var one ? Database.Delete(one.Collection, new[] { one.Id }) : null!,
-            [database.DeleteRecordsByIds] = data => As<DeleteRecordsByIdsModel>(data) is var many ? Database.Delete(many.Collection, many.Ids) : null!,
+            [database.DeleteRecordById] = data => Database.Delete(As<DeleteRecordByIdModel>(data).Collection, new[] { As<DeleteRecordByIdModel>(data).Id }),
+            [database.DeleteRecordsByIds] = data => Database.Delete(As<DeleteRecordsByIdsModel>(data).Collection, As<DeleteRecordsByIdsModel>(data).Ids),
             [database.AddAttribute] = data => Database.AddAttribute(As<AddAttributeModel>(data)),
             [database.CreateCollectionUsingDefinitionFileObject] = data => Database.CreateCollection(As<CreateCollectionUsingDefinitionFileObjectModel>(data)),
             [database.InsertCollectionInformation] = data => Database.InsertInformation(As<InsertCollectionInformationModel>(data)),
@@ -64,9 +64,11 @@ public class StandInHost : IComponentContext, IComponentActions, IRealtimePublis
             [authentication.GetUserId] = data => Directory.UserOf(As<GetUserIdModel>(data).User) is { } user ? Done(user.Id) : Refused("USER_NOT_FOUND"),
             [authentication.FindUserIdByEmail] = data => Directory.FindByEmail(As<FindUserIdByEmailModel>(data).Email) is { } user ? Done(user.Id) : Refused("USER_NOT_FOUND"),
             [authentication.GetUsersByIds] = data => Done(Directory.Users.Where(user => As<GetUsersByIdsModel>(data).Ids.Contains(user.Id)).Select(StandInDirectory.Row).ToList()),
-            [authentication.ListUsers] = data => As<ListUsersModel>(data) is var page
-                ? Done(new Dictionary<string, object?> { ["Users"] = Directory.Users.Skip(page.Skip).Take(page.Take).Select(StandInDirectory.Row).ToList(), ["Total"] = Directory.Users.Count })
-                : null!,
+            [authentication.ListUsers] = data => Done(new Dictionary<string, object?>
+            {
+                ["Users"] = Directory.Users.Skip(As<ListUsersModel>(data).Skip).Take(As<ListUsersModel>(data).Take).Select(StandInDirectory.Row).ToList(),
+                ["Total"] = Directory.Users.Count,
+            }),
             [CurrentOrganizationRecords.GetOrganizationIdAction] = _ => CurrentUser is { } user ? Done(user.Organization) : Refused("NOT_SIGNED_IN"),
             [HostActions.Get().Provider().Authorization().IsActionAllowed] = data => CurrentUser is { } user
                 && (user.IsRoot || user.Policies.Contains(As<IsActionAllowedModel>(data).ActionName)) ? Done(true) : Refused("ACTION_NOT_ALLOWED"),

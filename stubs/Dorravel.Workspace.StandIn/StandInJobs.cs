@@ -44,7 +44,7 @@ public class StandInJobs
     }
 
     /// <summary>Runs every job whose cron names this minute.</summary>
-    public async Task RunDue(DateTime utc)
+    private async Task RunDue(DateTime utc)
     {
         List<RunReccuringBackgoundJobModel> due;
         lock (_gate) due = _jobs.Values.Where(job => Matches(job.Cron, utc)).ToList();
@@ -74,7 +74,7 @@ public class StandInJobs
     }
 
     /// <summary>Minute, hour, day of month, month, day of week; each '*', '*/n', a number or a list of them.</summary>
-    public static bool Matches(string cron, DateTime utc)
+    private static bool Matches(string cron, DateTime utc)
     {
         var fields = cron.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         var values = new[] { utc.Minute, utc.Hour, utc.Day, utc.Month, (int)utc.DayOfWeek };

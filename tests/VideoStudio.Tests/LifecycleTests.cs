@@ -32,7 +32,6 @@ public class LifecycleTests
         for (var waited = 0; jobs.Registered.Count < 2 && waited < 300; waited++) await Task.Delay(100);
         Assert.Equal("*/5 * * * *", jobs.Registered["HWS_APP_VIDEO_STUDIO_VOICE"]);
         Assert.Equal("* * * * *", jobs.Registered["HWS_APP_VIDEO_STUDIO_RENDER_SWEEP"]);
-        await jobs.RunDue(new DateTime(2026, 1, 1, 10, 5, 0, DateTimeKind.Utc));
     }
 
     [Fact]
