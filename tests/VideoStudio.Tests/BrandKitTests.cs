@@ -36,7 +36,7 @@ public class BrandKitTests
         var kit = (await studio.Ok("maya", "SaveBrandKit", new
         {
             Name = "Acme", DefaultVoice = "en-GB-Oliver", GlossaryId = glossary,
-            Palette = new[] { new { name = "Night", hex = "#112233", role = "bgTop" }, new { name = "Sun", hex = "#fbbf24", role = (string?)null } },
+            Palette = new[] { new { name = "Night", hex = "#112233", role = (string?)"bgTop" }, new { name = "Sun", hex = "#fbbf24", role = (string?)null } },
             Typography = new[] { new { key = "heading", label = "Heading", family = "Inter", weight = "Bold", size = 72.26 } },
             Foundations = new { radius = 4.26, spacing = new { gap = 12 }, other = 1 },
         })).Id;
