@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Dorravel.Workspace.Abstractions.Core;
 using Dorravel.Workspace.Abstractions.Providers.Database;
+using static Dorravel.Workspace.StandIn.Answers;
 
 namespace Dorravel.Workspace.StandIn;
 
@@ -135,7 +136,11 @@ public class StandInDatabase
         }
     }
 
-    public APIResult Delete(string collectionName, IReadOnlyCollection<Guid> ids)
+    public APIResult Delete(DeleteRecordByIdModel model) => Delete(model.Collection, new[] { model.Id });
+
+    public APIResult Delete(DeleteRecordsByIdsModel model) => Delete(model.Collection, model.Ids);
+
+    private APIResult Delete(string collectionName, IReadOnlyCollection<Guid> ids)
     {
         lock (_gate)
         {
@@ -203,6 +208,4 @@ public class StandInDatabase
         decimal number => number.ToString("G29", CultureInfo.InvariantCulture),
         _ => Convert.ToString(value, CultureInfo.InvariantCulture),
     };
-
-    private static APIResult Done(object? data) => new() { Success = true, Message = "HWS_DONE", Data = data };
 }

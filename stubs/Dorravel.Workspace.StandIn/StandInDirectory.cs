@@ -2,6 +2,7 @@
 using System.Security.Claims;
 using System.Text.Json;
 using Dorravel.Workspace.Abstractions.Core;
+using Dorravel.Workspace.Abstractions.Providers.Authentication;
 
 namespace Dorravel.Workspace.StandIn;
 
@@ -51,7 +52,16 @@ public class StandInDirectory
 
     public User? FindByEmail(string email) => _file.Users.FirstOrDefault(u => string.Equals(u.Email, email.Trim(), StringComparison.OrdinalIgnoreCase));
 
-    public static Dictionary<string, object?> Row(User user) => new()
+    public List<Dictionary<string, object?>> ByIds(GetUsersByIdsModel model) => _file.Users.Where(user => model.Ids.Contains(user.Id)).Select(Row).ToList();
+
+    /// <summary>One page of every user, with the total count.</summary>
+    public Dictionary<string, object?> Page(ListUsersModel model) => new()
+    {
+        ["Users"] = _file.Users.Skip(model.Skip).Take(model.Take).Select(Row).ToList(),
+        ["Total"] = _file.Users.Count,
+    };
+
+    private static Dictionary<string, object?> Row(User user) => new()
     {
         ["Id"] = user.Id, ["Username"] = user.Username, ["DisplayName"] = user.DisplayName, ["Email"] = user.Email,
     };

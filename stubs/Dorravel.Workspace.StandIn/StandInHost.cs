@@ -16,6 +16,7 @@ using Dorravel.Workspace.Abstractions.Providers.Speech;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using HostActions = Dorravel.Workspace.Abstractions.Core.Actions;
+using static Dorravel.Workspace.StandIn.Answers;
 
 namespace Dorravel.Workspace.StandIn;
 
@@ -48,8 +49,8 @@ public class StandInHost : IComponentContext, IComponentActions, IRealtimePublis
             [database.GetRecords] = data => Database.GetRecords(As<GetRecordsModel>(data)),
             [database.InsertRecord] = data => Database.Insert(As<InsertRecordModel>(data)),
             [database.UpdateRecordById] = data => Database.Update(As<UpdateRecordByIdModel>(data)),
-            [database.DeleteRecordById] = data => Database.Delete(As<DeleteRecordByIdModel>(data).Collection, new[] { As<DeleteRecordByIdModel>(data).Id }),
-            [database.DeleteRecordsByIds] = data => Database.Delete(As<DeleteRecordsByIdsModel>(data).Collection, As<DeleteRecordsByIdsModel>(data).Ids),
+            [database.DeleteRecordById] = data => Database.Delete(As<DeleteRecordByIdModel>(data)),
+            [database.DeleteRecordsByIds] = data => Database.Delete(As<DeleteRecordsByIdsModel>(data)),
             [database.AddAttribute] = data => Database.AddAttribute(As<AddAttributeModel>(data)),
             [database.CreateCollectionUsingDefinitionFileObject] = data => Database.CreateCollection(As<CreateCollectionUsingDefinitionFileObjectModel>(data)),
             [database.InsertCollectionInformation] = data => Database.InsertInformation(As<InsertCollectionInformationModel>(data)),
@@ -63,12 +64,8 @@ public class StandInHost : IComponentContext, IComponentActions, IRealtimePublis
             [media.DeleteMedia] = data => Media.Delete(As<DeleteMediaModel>(data).Id),
             [authentication.GetUserId] = data => Directory.UserOf(As<GetUserIdModel>(data).User) is { } user ? Done(user.Id) : Refused("USER_NOT_FOUND"),
             [authentication.FindUserIdByEmail] = data => Directory.FindByEmail(As<FindUserIdByEmailModel>(data).Email) is { } user ? Done(user.Id) : Refused("USER_NOT_FOUND"),
-            [authentication.GetUsersByIds] = data => Done(Directory.Users.Where(user => As<GetUsersByIdsModel>(data).Ids.Contains(user.Id)).Select(StandInDirectory.Row).ToList()),
-            [authentication.ListUsers] = data => Done(new Dictionary<string, object?>
-            {
-                ["Users"] = Directory.Users.Skip(As<ListUsersModel>(data).Skip).Take(As<ListUsersModel>(data).Take).Select(StandInDirectory.Row).ToList(),
-                ["Total"] = Directory.Users.Count,
-            }),
+            [authentication.GetUsersByIds] = data => Done(Directory.ByIds(As<GetUsersByIdsModel>(data))),
+            [authentication.ListUsers] = data => Done(Directory.Page(As<ListUsersModel>(data))),
             [CurrentOrganizationRecords.GetOrganizationIdAction] = _ => CurrentUser is { } user ? Done(user.Organization) : Refused("NOT_SIGNED_IN"),
             [HostActions.Get().Provider().Authorization().IsActionAllowed] = data => CurrentUser is { } user
                 && (user.IsRoot || user.Policies.Contains(As<IsActionAllowedModel>(data).ActionName)) ? Done(true) : Refused("ACTION_NOT_ALLOWED"),
@@ -148,8 +145,4 @@ public class StandInHost : IComponentContext, IComponentActions, IRealtimePublis
         JsonElement element => element.Deserialize<T>()!,
         _ => JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(data))!,
     };
-
-    private static APIResult Done(object? data) => new() { Success = true, Message = "HWS_DONE", Data = data };
-
-    private static APIResult Refused(string code) => new() { Success = false, ErrorCode = code, Message = "HWS_" + code, AdditionalErrorInformation = "" };
 }

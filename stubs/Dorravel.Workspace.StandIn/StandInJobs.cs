@@ -3,6 +3,7 @@
 using Dorravel.Workspace.Abstractions.Core;
 using Dorravel.Workspace.Abstractions.Providers.BackgroundJobs;
 using Microsoft.Extensions.Logging;
+using static Dorravel.Workspace.StandIn.Answers;
 
 namespace Dorravel.Workspace.StandIn;
 
@@ -28,7 +29,7 @@ public class StandInJobs
     public APIResult Register(RunReccuringBackgoundJobModel job)
     {
         if (job.Cron.Split(' ', StringSplitOptions.RemoveEmptyEntries).Length != 5)
-            return new APIResult { Success = false, ErrorCode = "CRON_NOT_VALID", Message = "HWS_CRON_NOT_VALID", AdditionalErrorInformation = job.Cron };
+            return Refused("CRON_NOT_VALID", job.Cron);
         lock (_gate)
         {
             _jobs[job.JobName] = job;
@@ -40,7 +41,7 @@ public class StandInJobs
             }
         }
         _logger.LogInformation("[Host] Job {Job} registered: {Action} at '{Cron}' (UTC)", job.JobName, job.ActionRequest.Action, job.Cron);
-        return new APIResult { Success = true, Message = "HWS_JOB_REGISTERED", Data = job.JobName };
+        return Done(job.JobName, "HWS_JOB_REGISTERED");
     }
 
     /// <summary>Runs every job whose cron names this minute.</summary>

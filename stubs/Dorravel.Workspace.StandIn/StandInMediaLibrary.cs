@@ -4,6 +4,7 @@ using Dorravel.Workspace.Abstractions.Core;
 using Dorravel.Workspace.Abstractions.Providers.Media;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.StaticFiles;
+using static Dorravel.Workspace.StandIn.Answers;
 
 namespace Dorravel.Workspace.StandIn;
 
@@ -36,7 +37,7 @@ public class StandInMediaLibrary
     public APIResult CreateFolder(Dictionary<string, object?> data)
     {
         var name = data.GetValueOrDefault("Name")?.ToString();
-        if (string.IsNullOrWhiteSpace(name)) return NotFound("Name");
+        if (string.IsNullOrWhiteSpace(name)) return Refused("MEDIA_NOT_FOUND", "Name");
         var folder = new Folder(Guid.NewGuid(), name.Trim(), ParseGuid(data.GetValueOrDefault("ParentId")));
         lock (_gate) _folders.Add(folder);
         return Done(FolderRow(folder));
@@ -44,7 +45,7 @@ public class StandInMediaLibrary
 
     public APIResult Upload(IFormFile? file, Dictionary<string, object?> data, Guid? userId)
     {
-        if (file == null || file.Length == 0) return NotFound("FormFile");
+        if (file == null || file.Length == 0) return Refused("MEDIA_NOT_FOUND", "FormFile");
         using var stream = new MemoryStream();
         file.CopyTo(stream);
         var fileName = data.GetValueOrDefault("FileName")?.ToString() ?? file.FileName;
@@ -71,20 +72,16 @@ public class StandInMediaLibrary
         return Done(rows);
     }
 
-    public APIResult Download(Guid id) => Find(id) is { } item ? Done(new FileContentResult { BytesResult = item.Bytes }) : NotFound(id.ToString());
+    public APIResult Download(Guid id) => Find(id) is { } item ? Done(new FileContentResult { BytesResult = item.Bytes }) : Refused("MEDIA_NOT_FOUND", id.ToString());
 
-    public APIResult Url(Guid id) => Find(id) is null ? NotFound(id.ToString()) : Done($"{_baseUrl}/media/{id}");
+    public APIResult Url(Guid id) => Find(id) is null ? Refused("MEDIA_NOT_FOUND", id.ToString()) : Done($"{_baseUrl}/media/{id}");
 
     public APIResult Delete(Guid id)
     {
-        lock (_gate) return _items.Remove(id) ? Done(id) : NotFound(id.ToString());
+        lock (_gate) return _items.Remove(id) ? Done(id) : Refused("MEDIA_NOT_FOUND", id.ToString());
     }
 
     private static Dictionary<string, object?> FolderRow(Folder folder) => new() { ["Id"] = folder.Id, ["Name"] = folder.Name, ["ParentId"] = folder.ParentId };
 
     private static Guid? ParseGuid(object? value) => Guid.TryParse(value?.ToString(), out var id) ? id : null;
-
-    private static APIResult Done(object? data) => new() { Success = true, Message = "HWS_DONE", Data = data };
-
-    private static APIResult NotFound(string what) => new() { Success = false, ErrorCode = "MEDIA_NOT_FOUND", Message = "HWS_MEDIA_NOT_FOUND", AdditionalErrorInformation = what };
 }

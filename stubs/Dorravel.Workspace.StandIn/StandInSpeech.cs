@@ -3,6 +3,7 @@
 using System.Text;
 using Dorravel.Workspace.Abstractions.Core;
 using Dorravel.Workspace.Abstractions.Providers.Speech;
+using static Dorravel.Workspace.StandIn.Answers;
 
 namespace Dorravel.Workspace.StandIn;
 
@@ -16,14 +17,11 @@ public class StandInSpeech
         ("en-US-Ava", "Ava", "en-US"), ("en-GB-Oliver", "Oliver", "en-GB"), ("de-DE-Lena", "Lena", "de-DE"),
     };
 
-    public APIResult ListVoices(SpeechVoicesRequestModel model) => new()
-    {
-        Success = true,
-        Message = "HWS_VOICES_LOADED",
-        Data = Voices.Where(voice => string.IsNullOrWhiteSpace(model.Language) || voice.Language.StartsWith(model.Language.Trim(), StringComparison.OrdinalIgnoreCase))
+    public APIResult ListVoices(SpeechVoicesRequestModel model) => Done(
+        Voices.Where(voice => string.IsNullOrWhiteSpace(model.Language) || voice.Language.StartsWith(model.Language.Trim(), StringComparison.OrdinalIgnoreCase))
             .Select(voice => new Dictionary<string, object?> { ["Id"] = voice.Id, ["Name"] = voice.Name, ["Language"] = voice.Language })
             .ToList(),
-    };
+        "HWS_VOICES_LOADED");
 
     public APIResult Synthesize(SpeechSynthesizeRequestModel model)
     {
@@ -34,12 +32,8 @@ public class StandInSpeech
         if (text.Length > MaxTextLength) return codes.TEXT_TOO_LONG.GetAPIResult($"at most {MaxTextLength} characters");
         // About 15 characters a second, and never under half a second.
         var seconds = Math.Round(Math.Max(0.5, text.Length / 15d), 3);
-        return new APIResult
-        {
-            Success = true,
-            Message = "HWS_SPEECH_SYNTHESIZED",
-            Data = new Dictionary<string, object?> { ["Audio"] = Convert.ToBase64String(Wav(seconds)), ["DurationSeconds"] = seconds, ["Format"] = "wav" },
-        };
+        return Done(new Dictionary<string, object?> { ["Audio"] = Convert.ToBase64String(Wav(seconds)), ["DurationSeconds"] = seconds, ["Format"] = "wav" },
+            "HWS_SPEECH_SYNTHESIZED");
     }
 
     /// <summary>16-bit mono PCM: a quiet 220 Hz tone.</summary>
