@@ -1,7 +1,6 @@
 // The host's part, played by the stand-in host: load the Video Studio app and hand it requests.
 using System.Text.Json;
 using Dorravel.Workspace.Abstractions.Core;
-using Dorravel.Workspace.Abstractions.Providers.Media;
 using Dorravel.Workspace.App.VideoStudio;
 using Dorravel.Workspace.StandIn;
 
@@ -37,13 +36,7 @@ web.MapPost("/media", async (HttpRequest request, string fileName) =>
     using var bytes = new MemoryStream();
     await request.Body.CopyToAsync(bytes);
     bytes.Position = 0;
-    var file = new FormFile(bytes, 0, bytes.Length, "FormFile", fileName) { Headers = new HeaderDictionary(), ContentType = request.ContentType ?? "" };
-    return Results.Json(await host.RunFormAction(new DorravelWorkspaceComponentFormActionRequest
-    {
-        Action = Actions.Get().Provider().Media().UploadMedia,
-        Data = new Dictionary<string, object?> { ["FileName"] = fileName, ["Visibility"] = "Private" },
-        FormFile = file,
-    }));
+    return Results.Json(await host.UploadMedia(bytes, fileName, request.ContentType ?? ""));
 });
 
 web.MapGet("/media/{id:guid}", (Guid id) =>

@@ -117,6 +117,14 @@ public class StandInHost : IComponentContext, IComponentActions, IRealtimePublis
             ? Media.Upload(request.FormFile, As<Dictionary<string, object?>>(request.Data), CurrentUser?.Id)
             : ErrorCodes.Get().Generic().ACTION_NOT_FOUND.GetAPIResult(request.Action));
 
+    /// <summary>The media library's own upload, as the workspace's file manager does it, for the signed-in user.</summary>
+    public Task<APIResult> UploadMedia(Stream content, string fileName, string contentType) => RunFormAction(new DorravelWorkspaceComponentFormActionRequest
+    {
+        Action = HostActions.Get().Provider().Media().UploadMedia,
+        Data = new Dictionary<string, object?> { ["FileName"] = fileName, ["Visibility"] = "Private" },
+        FormFile = new FormFile(content, 0, content.Length, "FormFile", fileName) { Headers = new HeaderDictionary(), ContentType = contentType },
+    });
+
     public Task PublishAsync(string topic, object payload)
     {
         _logger.LogInformation("[Realtime] {Topic} {Payload}", topic, JsonSerializer.Serialize(payload));

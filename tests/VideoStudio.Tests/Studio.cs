@@ -55,13 +55,7 @@ public sealed class Studio
     {
         SignIn(user);
         using var stream = new MemoryStream(bytes);
-        var result = await Host.RunFormAction(new DorravelWorkspaceComponentFormActionRequest
-        {
-            Action = Actions.Get().Provider().Media().UploadMedia,
-            Data = new Dictionary<string, object?> { ["FileName"] = fileName, ["Visibility"] = "Private" },
-            FormFile = new FormFile(stream, 0, bytes.Length, "FormFile", fileName) { Headers = new HeaderDictionary(), ContentType = contentType },
-        });
-        return result.Data!.ToString()!;
+        return (await Host.UploadMedia(stream, fileName, contentType)).Data!.ToString()!;
     }
 
     /// <summary>Rows of a collection as the host's database holds them.</summary>
