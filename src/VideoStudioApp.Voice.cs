@@ -230,7 +230,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                 // The line is synthesised again unless it is READY with audio whose hash matches
                 // its text and effective voice, or whenever Force is true.
                 if (!(Text(line, nameof(VoiceLineColumn.Status)) == "READY" && GuidOf(line, nameof(VoiceLineColumn.AudioAsset)) is not null
-                      && Text(line, nameof(VoiceLineColumn.AudioHash)) == VoiceHash(Text(line, nameof(VoiceLineColumn.Text)) ?? "", Text(line, nameof(VoiceLineColumn.Voice)) ?? projectVoice ?? "")) || input.Force == true)
+                      && Text(line, nameof(VoiceLineColumn.AudioHash)) == VoiceHash((await ProjectPronouncer(project.Row)).Invoke(Text(line, nameof(VoiceLineColumn.Text)) ?? ""), Text(line, nameof(VoiceLineColumn.Voice)) ?? projectVoice ?? "")) || input.Force == true)
                 {
                     await GenerateLine(project, line, projectVoice);
                     project = await SystemProject(project.Id);

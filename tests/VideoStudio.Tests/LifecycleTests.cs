@@ -55,10 +55,16 @@ public class LifecycleTests
     public async Task UnInstall_removes_information_then_collections_children_first()
     {
         var studio = await Studio.Start();
+        var database = Actions.Get().Provider().Database();
         Assert.Equal("HWS_PRE_UN_INSTALLED", (await studio.App.UnInstall(HWSUnInstallationPhase.PRE_UN_INSTALLATION, studio.Host)).Message);
         Assert.True((await studio.App.UnInstall(HWSUnInstallationPhase.UN_INSTALLATION, studio.Host)).Success);
         Assert.True((await studio.App.UnInstall(HWSUnInstallationPhase.POST_UN_INSTALLATION, studio.Host)).Success);
-        Assert.Empty(await studio.Rows("PROJECTS"));
+        foreach (var name in VideoStudioCollections.UninstallOrder)
+        {
+            // The information can be inserted anew, and the collection itself is gone.
+            Assert.True((await studio.Host.RunAction(new() { Action = database.InsertCollectionInformation, Data = new InsertCollectionInformationModel { CollectionDefinition = studio.Host.ReadFileFromInstallation(name + ".json") } })).Success);
+            Assert.Equal("COLLECTION_NOT_FOUND", (await studio.Host.RunAction(new() { Action = database.GetRecords, Data = new GetRecordsModel { Collection = name, Parameters = new() } })).ErrorCode);
+        }
         var again = await studio.App.UnInstall(HWSUnInstallationPhase.POST_UN_INSTALLATION, studio.Host);
         Assert.Equal("COLLECTION_NOT_FOUND", again.ErrorCode);
         Assert.Equal(VideoStudioCollections.GlossaryTerms, again.AdditionalErrorInformation);

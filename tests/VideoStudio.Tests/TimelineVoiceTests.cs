@@ -183,8 +183,10 @@ public class TimelineVoiceTests
     public async Task GenerateVoiceLine_regenerates_only_a_stale_line_or_when_forced()
     {
         var studio = await Studio.Start();
-        var project = await studio.Project();
-        var line = (await studio.Ok("maya", "SaveVoiceLines", new { ProjectId = project, Lines = new[] { new { Text = "Once" } }, Generate = false }))["Lines"][0].GetProperty("Id").GetString();
+        var glossary = (await studio.Ok("maya", "SaveGlossary", new { Name = "Words" })).Id;
+        await studio.Ok("maya", "SaveGlossaryTerm", new { GlossaryId = glossary, Term = "SQL", Pronunciations = new[] { new { Spoken = "sequel" } } });
+        var project = await studio.Project("Launch", new { BrandKitId = await studio.Kit("Acme", new { GlossaryId = glossary }) });
+        var line = (await studio.Ok("maya", "SaveVoiceLines", new { ProjectId = project, Lines = new[] { new { Text = "We love SQL." } }, Generate = false }))["Lines"][0].GetProperty("Id").GetString();
 
         var generated = await studio.Ok("maya", "GenerateVoiceLine", new { ProjectId = project, LineId = line });
         var again = await studio.Ok("maya", "GenerateVoiceLine", new { ProjectId = project, LineId = line });
