@@ -7,6 +7,10 @@ namespace VideoStudio.Tests;
 
 public class LifecycleTests
 {
+    /// <summary>Inserts a collection's information from its definition file, as Install does.</summary>
+    private static Task<APIResult> InsertInformation(Studio studio, string name) =>
+        studio.Host.RunAction(new() { Action = Actions.Get().Provider().Database().InsertCollectionInformation, Data = new InsertCollectionInformationModel { CollectionDefinition = studio.Host.ReadFileFromInstallation(name + ".json") } });
+
     [Fact]
     public async Task Install_creates_every_collection_and_its_information()
     {
@@ -16,7 +20,7 @@ public class LifecycleTests
         {
             var created = await studio.Host.RunAction(new() { Action = database.CreateCollectionUsingDefinitionFileObject, Data = new CreateCollectionUsingDefinitionFileObjectModel { CollectionDefinition = studio.Host.ReadFileFromInstallation(name + ".json") } });
             Assert.Equal("COLLECTION_ALREADY_EXISTS", created.ErrorCode);
-            var information = await studio.Host.RunAction(new() { Action = database.InsertCollectionInformation, Data = new InsertCollectionInformationModel { CollectionDefinition = studio.Host.ReadFileFromInstallation(name + ".json") } });
+            var information = await InsertInformation(studio, name);
             Assert.Equal("COLLECTION_ALREADY_EXISTS", information.ErrorCode);
         }
         Assert.Equal(14, VideoStudioCollections.InstallOrder.Count);
@@ -62,7 +66,7 @@ public class LifecycleTests
         foreach (var name in VideoStudioCollections.UninstallOrder)
         {
             // The information can be inserted anew, and the collection itself is gone.
-            Assert.True((await studio.Host.RunAction(new() { Action = database.InsertCollectionInformation, Data = new InsertCollectionInformationModel { CollectionDefinition = studio.Host.ReadFileFromInstallation(name + ".json") } })).Success);
+            Assert.True((await InsertInformation(studio, name)).Success);
             Assert.Equal("COLLECTION_NOT_FOUND", (await studio.Host.RunAction(new() { Action = database.GetRecords, Data = new GetRecordsModel { Collection = name, Parameters = new() } })).ErrorCode);
         }
         var again = await studio.App.UnInstall(HWSUnInstallationPhase.POST_UN_INSTALLATION, studio.Host);
