@@ -256,7 +256,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
                     {
                         // Screen positions in messages count from 1.
                         index++;
-                        var innerType = inner.ValueKind == JsonValueKind.Object && TryProp(inner, "type", out var innerName) ? innerName.GetString() : null;
+                        var innerType = inner.ValueKind == JsonValueKind.Object && TryProp(inner, "type", out var innerName) && innerName.ValueKind == JsonValueKind.String ? innerName.GetString() : null;
                         var innerIn = inner.ValueKind == JsonValueKind.Object && TryProp(inner, "in", out var element) ? (JsonElement?)element : null;
                         var innerOut = inner.ValueKind == JsonValueKind.Object && TryProp(inner, "out", out var exit) ? (JsonElement?)exit : null;
                         // The screen item is passed as its own Props, so its "type", "in" and

@@ -37,12 +37,11 @@ namespace Dorravel.Workspace.App.VideoStudio
             // No fallback to the project voice for new lines.
             var voice = (entry.GetValueOrDefault("voice") as string) ?? throw Fail(ErrorCodes.Get().VideoStudioApp().VOICE_REQUIRED, "");
             var audio = await Synthesize(spoken, voice);
-            // The file name uses the first eight characters of textHash, so a shorter hash throws
-            // here.
+            // The file name uses the first eight characters of textHash, or all of a shorter one.
             var assetId = await InsertAsset(project.Id, null, new AssetInfo
             {
                 Kind = "AUDIO", Format = audio.Format, MimeType = audio.MimeType, DurationSeconds = audio.Duration
-            }, audio.Bytes, "VOICE", "voice-render-" + textHash[..8] + "." + audio.Format.ToLowerInvariant(), null, project.UserId);
+            }, audio.Bytes, "VOICE", "voice-render-" + textHash[..Math.Min(8, textHash.Length)] + "." + audio.Format.ToLowerInvariant(), null, project.UserId);
             return (assetId, audio.Duration);
         }
     }

@@ -28,9 +28,11 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
             if (!string.IsNullOrWhiteSpace(input.Id))
             {
                 // With an Id, only the name is rewritten; brand kit, type, props and timing in the
-                // input are ignored, and the element must already exist.
+                // input are ignored, and the element must already exist in a brand kit of the
+                // caller's organization.
                 var rename = ParseId(input.Id, "Id");
-                if (await FindRow("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", rename) == null)
+                if (await FindRow("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", rename) is not { } renamed
+                    || await FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", GuidOf(renamed, "BrandKit") ?? Guid.Empty) == null)
                     throw Fail(ErrorCodes.Get().VideoStudioApp().NOT_FOUND, "Id");
                 await Update("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", rename, new() { ["Name"] = CheckName(input.Name, "Name") });
                 return SuccessCodes.Get().VideoStudioApp().MOTION_ELEMENT_SAVED.GetAPIResult(new Dictionary<string, object?> { ["Id"] = rename });
@@ -107,7 +109,9 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
             // A null body becomes an empty model, so ParseId reports the missing Id.
             var input = VideoStudioJson.Read<MotionElementIdModel>(obj) ?? new MotionElementIdModel();
             var id = ParseId(input.Id, "Id");
-            if (await FindRow("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", id) == null)
+            // Another organization's element, reached through its brand kit, is as good as none.
+            if (await FindRow("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", id) is not { } element
+                || await FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", GuidOf(element, "BrandKit") ?? Guid.Empty) == null)
                 throw Fail(ErrorCodes.Get().VideoStudioApp().NOT_FOUND, "Id");
             await Db(Actions.Get().Provider().Database().DeleteRecordById, new DeleteRecordByIdModel
             {

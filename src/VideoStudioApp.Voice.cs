@@ -49,9 +49,10 @@ namespace Dorravel.Workspace.App.VideoStudio
                     }
                     // A null AudioAssetId keeps whatever the stored line had, while an empty
                     // string drops the asset link, so only null lets an existing asset line skip
-                    // the voice check.
+                    // the voice check, and only on the id's first mention, as the write below.
                     bool usesAsset = !string.IsNullOrEmpty(lines[i].AudioAssetId) || (lines[i].AudioAssetId is null
-                        && Guid.TryParse(lines[i].Id, out Guid knownId) && storedLines.TryGetValue(knownId, out Dictionary<string, object?>? knownRow) && IsAssetLine(knownRow));
+                        && Guid.TryParse(lines[i].Id, out Guid knownId) && storedLines.TryGetValue(knownId, out Dictionary<string, object?>? knownRow) && IsAssetLine(knownRow)
+                        && lines.FindIndex(other => Guid.TryParse(other.Id, out Guid otherId) && otherId == knownId) == i);
                     if (!string.IsNullOrEmpty(lines[i].AudioAssetId) && await LineAudioAsset(project, lines[i].AudioAssetId!) is null)
                     {
                         throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID, $"{nameof(input.Lines)}[{i}].{nameof(VoiceLineInput.AudioAssetId)}: an audio asset of this project or its brand kit, of known length");

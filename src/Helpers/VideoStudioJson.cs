@@ -366,14 +366,16 @@ namespace Dorravel.Workspace.App.VideoStudio.Helpers
                 case AttributeDataType.Number:
                     if (value.ValueKind == JsonValueKind.Number)
                     {
-                        // Math.Round rounds half to even, so 2.5 gives 2 and 3.5 gives 4.
-                        result = value.TryGetInt32(out var asInt) ? asInt : (int)Math.Round(value.GetDecimal());
+                        // Math.Round rounds half to even, so 2.5 gives 2 and 3.5 gives 4. A number
+                        // outside the 32-bit range is rejected.
+                        if (!value.TryGetDecimal(out var exact) || Math.Round(exact) is < int.MinValue or > int.MaxValue) return false;
+                        result = value.TryGetInt32(out var asInt) ? asInt : (int)Math.Round(exact);
                         return true;
                     }
                     // A blank string converts to null. A non-number of any other kind, such as
                     // true or an object, is rejected.
                     if (string.IsNullOrWhiteSpace(text)) return value.ValueKind == JsonValueKind.String;
-                    if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var number))
+                    if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var number) && Math.Round(number) is >= int.MinValue and <= int.MaxValue)
                     {
                         result = (int)Math.Round(number);
                         return true;

@@ -234,6 +234,8 @@ public class BrandKitTests
 
         var id = (await studio.Ok("maya", "SaveMotionElement", new { BrandKitId = kit, ProjectId = project, Name = "Glow", Type = "image", Duration = 1.5, Props = new { assetId = image }, In = new { preset = "fade" }, Width = 9000 })).Id;
         await studio.Ok("maya", "SaveMotionElement", new { Id = id, Name = "Glow 2" });
+        // Another organization's manager can neither rename nor delete the element.
+        Assert.Equal(("NOT_FOUND", "NOT_FOUND"), ((await studio.Call("otto", "SaveMotionElement", new { Id = id, Name = "Taken" })).Code, (await studio.Call("otto", "DeleteMotionElement", new { Id = id })).Code));
         var listed = (await studio.Ok("mark", "ListMotionElements", new { BrandKitId = kit }))["MotionElements"][0];
         await studio.Ok("maya", "DeleteMotionElement", new { Id = id });
 

@@ -50,6 +50,7 @@ public class TimelineVoiceTests
     [InlineData("{\"Duration\":4,\"Clips\":[{\"Type\":\"image\",\"Props\":{\"assetId\":\"5d0c6f0e-0000-4000-8000-000000000001\"}}]}", "scene 1, clip 1 (image): asset 5d0c6f0e-0000-4000-8000-000000000001 is not an image")]
     [InlineData("{\"Duration\":4,\"Clips\":[{\"Type\":\"text\",\"Props\":{\"text\":\"x\",\"loop\":{\"preset\":\"pulse\",\"speed\":0}}}]}", "scene 1, clip 1: loop 'speed' must be a number above 0")]
     [InlineData("{\"Duration\":4,\"Clips\":[{\"Type\":\"phone\",\"Props\":{\"screen\":[{\"type\":\"chart\"}]}}]}", "scene 1, clip 1 screen 1: unknown element type 'chart' on a phone screen")]
+    [InlineData("{\"Duration\":4,\"Clips\":[{\"Type\":\"phone\",\"Props\":{\"screen\":[{\"type\":5}]}}]}", "scene 1, clip 1 screen 1: unknown element type '' on a phone screen")]
     [InlineData("{\"Duration\":4,\"Clips\":[{\"Type\":\"pill\",\"Props\":{\"text\":\"x\"},\"In\":{\"preset\":\"typewriter\"}}]}", "scene 1, clip 1 (pill): the typewriter entrance is for text only")]
     [InlineData("{\"Duration\":4,\"Clips\":[{\"Type\":\"text\",\"Props\":{\"text\":\"x\"},\"Out\":{\"preset\":\"exit-sideways\",\"duration\":-1}}]}", "scene 1, clip 1 out: unknown preset 'exit-sideways' (use fade")]
     [InlineData("{\"Duration\":4,\"Clips\":[{\"Type\":\"stat\",\"Props\":{\"value\":\"9\",\"countAt\":9}}]}", "")]
