@@ -31,8 +31,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
                 // input are ignored, and the element must already exist in a brand kit of the
                 // caller's organization.
                 var rename = ParseId(input.Id, "Id");
-                if (await FindRow("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", rename) is not { } renamed
-                    || await FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", GuidOf(renamed, "BrandKit") ?? Guid.Empty) == null)
+                if (await FindMotionElement(rename) == null)
                     throw Fail(ErrorCodes.Get().VideoStudioApp().NOT_FOUND, "Id");
                 await Update("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", rename, new() { ["Name"] = CheckName(input.Name, "Name") });
                 return SuccessCodes.Get().VideoStudioApp().MOTION_ELEMENT_SAVED.GetAPIResult(new Dictionary<string, object?> { ["Id"] = rename });
@@ -109,9 +108,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
             // A null body becomes an empty model, so ParseId reports the missing Id.
             var input = VideoStudioJson.Read<MotionElementIdModel>(obj) ?? new MotionElementIdModel();
             var id = ParseId(input.Id, "Id");
-            // Another organization's element, reached through its brand kit, is as good as none.
-            if (await FindRow("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", id) is not { } element
-                || await FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", GuidOf(element, "BrandKit") ?? Guid.Empty) == null)
+            if (await FindMotionElement(id) == null)
                 throw Fail(ErrorCodes.Get().VideoStudioApp().NOT_FOUND, "Id");
             await Db(Actions.Get().Provider().Database().DeleteRecordById, new DeleteRecordByIdModel
             {
@@ -120,6 +117,14 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
             });
             return SuccessCodes.Get().VideoStudioApp().MOTION_ELEMENT_DELETED.GetAPIResult(new Dictionary<string, object?> { ["Id"] = id });
         });
+    }
+
+    // A motion element whose brand kit is the caller organization's, or null: another
+    // organization's element, reached through its brand kit, is as good as none.
+    private async Task<Dictionary<string, object?>?> FindMotionElement(Guid id)
+    {
+        return await FindRow("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", id) is { } element
+            && await FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", GuidOf(element, "BrandKit") ?? Guid.Empty) != null ? element : null;
     }
 
     private static Dictionary<string, object?> MotionView(Dictionary<string, object?> row)

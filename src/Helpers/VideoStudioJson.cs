@@ -369,7 +369,7 @@ namespace Dorravel.Workspace.App.VideoStudio.Helpers
                         // Math.Round rounds half to even, so 2.5 gives 2 and 3.5 gives 4. A number
                         // outside the 32-bit range is rejected.
                         if (!value.TryGetDecimal(out var exact) || Math.Round(exact) is < int.MinValue or > int.MaxValue) return false;
-                        result = value.TryGetInt32(out var asInt) ? asInt : (int)Math.Round(exact);
+                        result = (int)Math.Round(exact);
                         return true;
                     }
                     // A blank string converts to null. A non-number of any other kind, such as
