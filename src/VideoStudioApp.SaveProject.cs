@@ -10,7 +10,7 @@ namespace Dorravel.Workspace.App.VideoStudio;
 
 public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
 {
-    #region SavePackage
+    #region SaveProject
 
     public Task<APIResult> SaveProject(object? obj) => Run(nameof(SaveProject), async () =>
     {

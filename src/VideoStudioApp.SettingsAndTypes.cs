@@ -10,7 +10,7 @@ namespace Dorravel.Workspace.App.VideoStudio;
 
 public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
 {
-    #region Holding Collections
+    #region Settings and types
 
     private static readonly SemaphoreSlim FolderLock = new(1, 1);
 

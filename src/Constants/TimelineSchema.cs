@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// The single source of truth for the timeline element vocabulary (flow-v2 §3).
+/// The single source of truth for the timeline element vocabulary.
 /// </summary>
 public static class TimelineSchema
 {
@@ -131,8 +131,8 @@ public static class TimelineSchema
         ["location"] = new[] { "name" }, ["progress"] = Array.Empty<string>(), ["quiz"] = new[] { "question", "options" }, ["tabs"] = new[] { "items" },
     };
 
-    /// <summary>background.preset (§5.3).</summary>
+    /// <summary>background.preset.</summary>
     public static readonly HashSet<string> BackgroundPresets = new(StringComparer.Ordinal) { "solid", "gradient", "blueprint" };
-    /// <summary>music.preset vocabulary (§13.9).</summary>
+    /// <summary>music.preset vocabulary.</summary>
     public static readonly HashSet<string> MusicPresets = new(StringComparer.Ordinal) { "none", "ambient-pulse" };
 }

@@ -34,7 +34,7 @@ public static class RenderStatuses
     public static readonly HashSet<string> Active = new() { Queued, Rendering };
 }
 
-/// <summary>Step labels for progress reporting (flow-v2 §13.1).</summary>
+/// <summary>Step labels for progress reporting.</summary>
 public static class RenderSteps
 {
     public const string Voice = "VOICE";
@@ -85,7 +85,7 @@ public static class VoiceRules
     public const double DefaultGap = 0.3;
     public const int MaxTextLength = 1000;
 
-    /// <summary>Total time a request may spend synthesising inline (flow-v2 §13.3).</summary>
+    /// <summary>Total time a request may spend synthesising inline.</summary>
     public static readonly TimeSpan InlineBudget = TimeSpan.FromSeconds(18);
 }
 
@@ -125,7 +125,7 @@ public static class RealtimeTopics
 
 public static class LockRules
 {
-    /// <summary>The short lock lifetime (flow-v2 §11.3).</summary>
+    /// <summary>The short lock lifetime.</summary>
     public static readonly TimeSpan Lifetime = TimeSpan.FromMinutes(2);
 }
 
@@ -177,7 +177,7 @@ public static class VideoStudioJobs
 }
 
 /// <summary>
-/// Media Library linking constants (flow-v2 §7.3).
+/// Media Library linking constants.
 /// </summary>
 public static class VideoStudioMedia
 {

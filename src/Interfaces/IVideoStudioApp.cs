@@ -58,7 +58,7 @@ public interface IVideoStudioApp
 
     #endregion
 
-    #region Brand assets + motion elements (flow-v2 stage 2)
+    #region Brand assets + motion elements
 
     Task<APIResult> UpdateBrandAsset(object obj);
     Task<APIResult> DeleteBrandAsset(object obj);
@@ -69,7 +69,7 @@ public interface IVideoStudioApp
 
     #endregion
 
-    #region Glossaries (flow-v2 §17)
+    #region Glossaries
 
     Task<APIResult> ListGlossaries(object obj);
     Task<APIResult> GetGlossary(object obj);
@@ -82,7 +82,7 @@ public interface IVideoStudioApp
 
     #endregion
 
-    #region Templates (flow-v2 §18)
+    #region Templates
 
     Task<APIResult> ListTemplates(object obj);
     Task<APIResult> CreateProjectFromTemplate(object obj);
