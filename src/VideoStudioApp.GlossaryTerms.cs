@@ -217,7 +217,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         var pattern = new Regex(
             string.Join("|", said.Keys
                 .OrderByDescending(word => word.Length)
-                .Select(word => JoinMark(word, true) + Regex.Escape(word) + JoinMark(word, false))),
+                .Select(word => WordBoundary(word, true) + Regex.Escape(word) + WordBoundary(word, false))),
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant, TimeSpan.FromSeconds(1));
         // The pattern ignores case, so the matched text may differ in case from the key. The
         // dictionary lookup is case-insensitive too, and a match not found as a key is left

@@ -260,7 +260,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
     }
 
     // Word-boundary lookaround for a match pattern; empty when the word's edge is not a letter or digit.
-    internal static string JoinMark(string word, bool start)
+    internal static string WordBoundary(string word, bool start)
     {
         // The word must be non-empty, because an empty word throws here. A lookaround is only
         // added where the word's edge is a letter or digit, so "C++" gets the start lookbehind but
