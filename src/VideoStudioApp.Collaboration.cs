@@ -194,7 +194,7 @@ namespace Dorravel.Workspace.App.VideoStudio
             // another project's invite by its id. An unknown id is ignored and the call still
             // succeeds.
             if ((await Query(VideoStudioCollections.ProjectInvites,
-                [Eq(nameof(VideoStudioFields.Id), inviteId), Eq(VideoStudioFields.Project, project.Id)])).Count > 0)
+                [Eq(VideoStudioFields.Id, inviteId), Eq(VideoStudioFields.Project, project.Id)])).Count > 0)
                 await DeleteInvite(inviteId);
             return SuccessCodes.Get().VideoStudioApp().INVITE_CANCELLED.GetAPIResult(await InvitesOf(project.Id));
         });
@@ -212,7 +212,7 @@ namespace Dorravel.Workspace.App.VideoStudio
             Guid inviteId = ParseId(input.InviteId, nameof(input.InviteId));
             // The invite is looked up only among the caller's own invites, so a user can answer
             // nothing addressed to someone else.
-            Dictionary<string, object?> invite = (await InvitesFor(userId)).FirstOrDefault(i => VideoStudioJson.ToGuid(i[nameof(VideoStudioFields.Id)]) == inviteId) ?? throw Fail(ErrorCodes.Get().VideoStudioApp().INVITE_NOT_FOUND);
+            Dictionary<string, object?> invite = (await InvitesFor(userId)).FirstOrDefault(i => VideoStudioJson.ToGuid(i[VideoStudioFields.Id]) == inviteId) ?? throw Fail(ErrorCodes.Get().VideoStudioApp().INVITE_NOT_FOUND);
             Guid projectId = VideoStudioJson.ToGuid(invite["ProjectId"]) ?? Guid.Empty;
             // On accept, a membership row is added only if one does not exist yet. The invite is
             // then deleted whether the answer is accept or decline.
@@ -281,7 +281,7 @@ namespace Dorravel.Workspace.App.VideoStudio
         /// Fullname is used when it is non-empty, then Username, then Email.
         /// </summary>
         private static string? DisplayName(Dictionary<string, object?>? user)
-            => user?["Fullname"] as string is { Length: > 0 } fullname ? fullname : user?["Username"] as string ?? user?[nameof(VideoStudioFields.Email)] as string;
+            => user?["Fullname"] as string is { Length: > 0 } fullname ? fullname : user?["Username"] as string ?? user?[VideoStudioFields.Email] as string;
 
         private async Task<Guid> FindUserByEmail(string email)
         {

@@ -21,7 +21,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
     /// </summary>
     public async Task<Guid> CreateProject(SaveProjectModel input, Guid userId)
     {
-        var errorcode = Dorravel.Workspace.Abstractions.Core.ErrorCodes.Get().VideoStudioApp();
+        var errorcode = ErrorCodes.Get().VideoStudioApp();
         var name = input.Name?.Trim() ?? "";
         // Name is trimmed first, so a name of only spaces counts as missing.
         if (name.Length == 0) throw Fail(errorcode.REQUIRED_FIELD_MISSING, "Name");
@@ -49,7 +49,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
                 : JsonOrNull(input.Music.Value, "Music");
         var project = new Dictionary<string, object>
         {
-            ["Organization"] = await Dorravel.Workspace.Abstractions.Providers.Database.CurrentOrganizationRecords.GetOrganizationId(this._componentContext.Actions),
+            ["Organization"] = await CurrentOrganizationRecords.GetOrganizationId(_componentContext.Actions),
             [nameof(VideoProject.Name)] = name,
             [nameof(VideoProject.Description)] = Blank(input.Description),
             [nameof(VideoProject.BrandKit)] = brandKit,

@@ -22,7 +22,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         // Only an organization-scoped library gets the extra filter, and only when the session has
         // an organization. With no signed-in user, no filter is added.
         if (OrganizationLibraries.Contains(collection) &&
-            await this.SessionOrganizationAsync() is { } organization)
+            await SessionOrganizationAsync() is { } organization)
         {
             // The organization condition is added after the caller's conditions, and the caller's
             // list is not changed.
@@ -32,7 +32,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         var result = await _componentContext.Actions.RunAction(
             new DorravelWorkspaceComponentActionRequest
             {
-                Action = Abstractions.Core.Actions.Get().Provider().Database().GetRecords,
+                Action = Actions.Get().Provider().Database().GetRecords,
                 Data = new GetRecordsModel
                 {
                     Collection = collection,
@@ -46,7 +46,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         // and callers get an empty list for it.
         if (!result.Success)
         {
-            if (result.ErrorCode == Dorravel.Workspace.Abstractions.Providers.Database.DatabaseErrorCodesExtension.Database(Abstractions.Core.ErrorCodes.Get()).NO_DATA_FOUND.Code)
+            if (result.ErrorCode == ErrorCodes.Get().Database().NO_DATA_FOUND.Code)
             {
                 return [];
             }
@@ -76,9 +76,9 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
 
         // Only a Guid counts as cached. If the lookup found no organization, null is stored, and
         // later calls in the same request look it up again.
-        if (http.Items.TryGetValue("HWS_APP_VIDEO_STUDIO_ORGANIZATION", out var cached) && cached is Guid)
+        if (http.Items.TryGetValue("HWS_APP_VIDEO_STUDIO_ORGANIZATION", out var cached) && cached is Guid cachedOrganization)
         {
-            return (Guid)cached;
+            return cachedOrganization;
         }
 
         var organization = await CurrentOrganizationRecords.GetOrganizationId(_componentContext.Actions);
@@ -102,7 +102,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         // A consumer's records always carry their workspace: the session's
         // organization is set on every new row of an organization-scoped library.
         if (OrganizationLibraries.Contains(collection) &&
-            await this.SessionOrganizationAsync() is { } organization)
+            await SessionOrganizationAsync() is { } organization)
         {
             // A copy is made so the caller's dictionary is left unchanged. Any Organization value
             // the caller set is replaced by the session's.
@@ -111,7 +111,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
 
         // An empty userId is sent as null, not as Guid.Empty.
         var result = await Db(
-            Abstractions.Core.Actions.Get().Provider().Database().InsertRecord,
+            Actions.Get().Provider().Database().InsertRecord,
             new InsertRecordModel
             {
                 Collection = collection,
@@ -123,7 +123,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
 
         var id = VideoStudioJson.InsertedId(result.Data);
         // An insert that returns no id is treated as a failed save.
-        return id ?? throw Fail(VideoStudioAppErrorCodeExtension.VideoStudioApp(Abstractions.Core.ErrorCodes.Get()).SAVE_FAILED, collection);
+        return id ?? throw Fail(ErrorCodes.Get().VideoStudioApp().SAVE_FAILED, collection);
     }
 
     /// <summary>Patches a row by id.</summary>
@@ -136,7 +136,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         }
 
         await Db(
-            Abstractions.Core.Actions.Get().Provider().Database().UpdateRecordById,
+            Actions.Get().Provider().Database().UpdateRecordById,
             new UpdateRecordByIdModel
             {
                 Collection = collection,
@@ -157,7 +157,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         }
 
         await Db(
-            Abstractions.Core.Actions.Get().Provider().Database().DeleteRecordsByIds,
+            Actions.Get().Provider().Database().DeleteRecordsByIds,
             new DeleteRecordsByIdsModel
             {
                 Collection = collection,
@@ -207,7 +207,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         // unparsable value.
         if (!Guid.TryParse(value?.Trim(), out var id) || id == Guid.Empty)
         {
-            throw Fail(VideoStudioAppErrorCodeExtension.VideoStudioApp(Abstractions.Core.ErrorCodes.Get()).REQUIRED_FIELD_MISSING, field);
+            throw Fail(ErrorCodes.Get().VideoStudioApp().REQUIRED_FIELD_MISSING, field);
         }
         return id;
     }
@@ -262,7 +262,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
     /// </summary>
     public Task<APIResult> ListGlossaries(object obj) => Run("ListGlossaries", async () =>
     {
-        await this.RequireUser();
+        await RequireUser();
 
         // All terms are loaded once and grouped in memory, instead of one query per glossary.
         var terms = await Query("HWS_APP_VIDEO_STUDIO_GLOSSARY_TERMS");
@@ -284,20 +284,20 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
             })
             .ToList();
 
-        return VideoStudioAppSuccessCodeExtension.VideoStudioApp(Abstractions.Core.SuccessCodes.Get()).GLOSSARIES_LOADED.GetAPIResult(new Dictionary<string, object?>
+        return SuccessCodes.Get().VideoStudioApp().GLOSSARIES_LOADED.GetAPIResult(new Dictionary<string, object?>
         {
             ["Glossaries"] = glossaries,
-            ["CanManage"] = await this.IsProjectManager()
+            ["CanManage"] = await IsProjectManager()
         });
     });
 
     /// <summary>One glossary with its terms and the brand kits attached to it.</summary>
     public Task<APIResult> GetGlossary(object obj) => Run("GetGlossary", async () =>
     {
-        await this.RequireUser();
+        await RequireUser();
 
         var request = VideoStudioJson.Read<GlossaryIdModel>(obj) ?? new GlossaryIdModel();
-        var glossary = await this.RequireGlossary(request.GlossaryId);
+        var glossary = await RequireGlossary(request.GlossaryId);
 
         var view = GlossaryView(glossary);
         view["Terms"] = (await Query(
@@ -315,20 +315,20 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
                 ["Name"] = Text(kit, "Name")
             })
             .ToList();
-        view["CanManage"] = await this.IsProjectManager();
+        view["CanManage"] = await IsProjectManager();
 
-        return VideoStudioAppSuccessCodeExtension.VideoStudioApp(Abstractions.Core.SuccessCodes.Get()).GLOSSARY_LOADED.GetAPIResult(view);
+        return SuccessCodes.Get().VideoStudioApp().GLOSSARY_LOADED.GetAPIResult(view);
     });
 
     /// <summary>Creates (no Id) or renames/redescribes (with Id) a glossary.</summary>
     public Task<APIResult> SaveGlossary(object obj) => Run("SaveGlossary", async () =>
     {
         // The manager check runs first, so non-managers are refused before anything else is read.
-        await this.RequireManager();
-        var user = await this.RequireUser();
+        await RequireManager();
+        var user = await RequireUser();
 
         var request = VideoStudioJson.Read<SaveGlossaryModel>(obj)
-            ?? throw Fail(VideoStudioAppErrorCodeExtension.VideoStudioApp(Abstractions.Core.ErrorCodes.Get()).DATA_NOT_VALID);
+            ?? throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID);
         // Name is always written. Description is written only when it is sent, so a rename without
         // one keeps the old text, while an empty string clears it.
         var data = new Dictionary<string, object?>
@@ -349,21 +349,21 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         }
         else
         {
-            id = RowId(await this.RequireGlossary(request.Id));
+            id = RowId(await RequireGlossary(request.Id));
             await Update("HWS_APP_VIDEO_STUDIO_GLOSSARIES", id, data);
         }
 
-        return VideoStudioAppSuccessCodeExtension.VideoStudioApp(Abstractions.Core.SuccessCodes.Get()).GLOSSARY_SAVED.GetAPIResult(
+        return SuccessCodes.Get().VideoStudioApp().GLOSSARY_SAVED.GetAPIResult(
             new Dictionary<string, object?> { ["Id"] = id });
     });
 
     /// <summary>Deletes a glossary together with its terms; kits pointing at it revert to none.</summary>
     public Task<APIResult> DeleteGlossary(object obj) => Run("DeleteGlossary", async () =>
     {
-        await this.RequireManager();
+        await RequireManager();
 
         var request = VideoStudioJson.Read<GlossaryIdModel>(obj) ?? new GlossaryIdModel();
-        var glossary = await this.RequireGlossary(request.GlossaryId);
+        var glossary = await RequireGlossary(request.GlossaryId);
         var id = RowId(glossary);
 
         // Kits are detached first, then terms are deleted, then the glossary. If a later step
@@ -384,14 +384,14 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         await DeleteRows("HWS_APP_VIDEO_STUDIO_GLOSSARY_TERMS", terms.Select(RowId));
 
         await Db(
-            Abstractions.Core.Actions.Get().Provider().Database().DeleteRecordById,
+            Actions.Get().Provider().Database().DeleteRecordById,
             new DeleteRecordByIdModel
             {
                 Collection = "HWS_APP_VIDEO_STUDIO_GLOSSARIES",
                 Id = id
             });
 
-        return VideoStudioAppSuccessCodeExtension.VideoStudioApp(Abstractions.Core.SuccessCodes.Get()).GLOSSARY_DELETED.GetAPIResult(
+        return SuccessCodes.Get().VideoStudioApp().GLOSSARY_DELETED.GetAPIResult(
             new Dictionary<string, object?> { ["Id"] = id });
     });
 

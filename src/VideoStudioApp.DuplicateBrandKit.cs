@@ -13,17 +13,17 @@ public partial class VideoStudioApp
 {
     public Task<APIResult> DuplicateBrandKit(object obj) => Run(nameof(DuplicateBrandKit), async () =>
     {
-        await this.RequireManager();
-        var userId = await this.RequireUser();
+        await RequireManager();
+        var userId = await RequireUser();
         var input = VideoStudioJson.Read<DuplicateBrandKitModel>(obj) ?? new DuplicateBrandKitModel();
 
-        var source = await this.FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", ParseId(input.BrandKitId, nameof(input.BrandKitId)));
+        var source = await FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", ParseId(input.BrandKitId, nameof(input.BrandKitId)));
         if (source == null)
         {
-            throw Fail(Abstractions.Core.ErrorCodes.Get().VideoStudioApp().NOT_FOUND, nameof(input.BrandKitId));
+            throw Fail(ErrorCodes.Get().VideoStudioApp().NOT_FOUND, nameof(input.BrandKitId));
         }
 
-        var existingNames = (await this.Query("HWS_APP_VIDEO_STUDIO_BRAND_KITS"))
+        var existingNames = (await Query("HWS_APP_VIDEO_STUDIO_BRAND_KITS"))
             .Select(row => Text(row, "Name")?.Trim() ?? "")
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
@@ -32,7 +32,7 @@ public partial class VideoStudioApp
         // renamed.
         if (providedName != null && existingNames.Contains(providedName))
         {
-            throw Fail(Abstractions.Core.ErrorCodes.Get().VideoStudioApp().BRAND_KIT_NAME_TAKEN, providedName);
+            throw Fail(ErrorCodes.Get().VideoStudioApp().BRAND_KIT_NAME_TAKEN, providedName);
         }
 
         // With no name given, the first free name wins, e.g. "Intro (copy)" if unused, else "Intro
@@ -51,15 +51,15 @@ public partial class VideoStudioApp
         // The kit is created before the try block, so the catch can always delete it by newKitId.
         // Fonts and Typography still hold the source asset ids here and are rewritten once the
         // assets are copied.
-        var newKitId = await this.Insert("HWS_APP_VIDEO_STUDIO_BRAND_KITS", new Dictionary<string, object?>
+        var newKitId = await Insert("HWS_APP_VIDEO_STUDIO_BRAND_KITS", new Dictionary<string, object?>
         {
             ["Name"] = newName,
             ["Description"] = Text(source, "Description"),
-            ["Colors"] = VideoStudioJson.Get(source, "Colors") is var colorsValue && colorsValue != null ? VideoStudioJson.Serialize(colorsValue) : null,
-            ["Fonts"] = VideoStudioJson.Get(source, "Fonts") is var fontsValue && fontsValue != null ? VideoStudioJson.Serialize(fontsValue) : null,
-            ["Palette"] = VideoStudioJson.Get(source, "Palette") is var paletteValue && paletteValue != null ? VideoStudioJson.Serialize(paletteValue) : null,
-            ["Typography"] = VideoStudioJson.Get(source, "Typography") is var typographyValue && typographyValue != null ? VideoStudioJson.Serialize(typographyValue) : null,
-            ["Foundations"] = VideoStudioJson.Get(source, "Foundations") is var foundationsValue && foundationsValue != null ? VideoStudioJson.Serialize(foundationsValue) : null,
+            ["Colors"] = VideoStudioJson.Get(source, "Colors") is { } colorsValue ? VideoStudioJson.Serialize(colorsValue) : null,
+            ["Fonts"] = VideoStudioJson.Get(source, "Fonts") is { } fontsValue ? VideoStudioJson.Serialize(fontsValue) : null,
+            ["Palette"] = VideoStudioJson.Get(source, "Palette") is { } paletteValue ? VideoStudioJson.Serialize(paletteValue) : null,
+            ["Typography"] = VideoStudioJson.Get(source, "Typography") is { } typographyValue ? VideoStudioJson.Serialize(typographyValue) : null,
+            ["Foundations"] = VideoStudioJson.Get(source, "Foundations") is { } foundationsValue ? VideoStudioJson.Serialize(foundationsValue) : null,
             ["DefaultVoice"] = Text(source, "DefaultVoice"),
             ["Glossary"] = GuidOf(source, "Glossary"),
             ["IsActive"] = true
@@ -74,7 +74,7 @@ public partial class VideoStudioApp
             // Assets first so the remapped column values on motion elements
             // can reference real rows.
             var assetIdMap = new Dictionary<Guid, Guid>();
-            foreach (var sourceAsset in await this.Query("HWS_APP_VIDEO_STUDIO_ASSETS",
+            foreach (var sourceAsset in await Query("HWS_APP_VIDEO_STUDIO_ASSETS",
                 [Eq("BrandKit", RowId(source))]))
             {
                 // Standard columns are left out so the copy gets its own values for them. BrandKit
@@ -82,7 +82,7 @@ public partial class VideoStudioApp
                 var fields = sourceAsset.Where(pair => !StandardColumns.Contains(pair.Key))
                     .ToDictionary(pair => pair.Key, pair => pair.Value);
                 fields["BrandKit"] = newKitId;
-                var newAssetId = await this.Insert("HWS_APP_VIDEO_STUDIO_ASSETS", fields, userId);
+                var newAssetId = await Insert("HWS_APP_VIDEO_STUDIO_ASSETS", fields, userId);
                 newAssetIds.Add(newAssetId);
                 assetIdMap[RowId(sourceAsset)] = newAssetId;
             }
@@ -103,10 +103,10 @@ public partial class VideoStudioApp
             }
             if (remappedKitFields.Count > 0)
             {
-                await this.Update("HWS_APP_VIDEO_STUDIO_BRAND_KITS", newKitId, remappedKitFields);
+                await Update("HWS_APP_VIDEO_STUDIO_BRAND_KITS", newKitId, remappedKitFields);
             }
 
-            foreach (var sourceElement in await this.Query("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS",
+            foreach (var sourceElement in await Query("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS",
                 [Eq("BrandKit", RowId(source))]))
             {
                 var fields = sourceElement.Where(pair => !StandardColumns.Contains(pair.Key))
@@ -120,21 +120,21 @@ public partial class VideoStudioApp
                         ? VideoStudioJson.Serialize(RemapAssetIds(groupValue, assetIdMap))
                         : null;
                 }
-                newElementIds.Add(await this.Insert("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", fields, userId));
+                newElementIds.Add(await Insert("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", fields, userId));
             }
         }
         catch (Exception)
         {
             // Rows are deleted in reverse order of creation, and throw rethrows the original
             // exception.
-            await this.DeleteRows("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", newElementIds);
-            await this.DeleteRows("HWS_APP_VIDEO_STUDIO_ASSETS", newAssetIds);
-            await this.Db(Abstractions.Core.Actions.Get().Provider().Database().DeleteRecordById,
+            await DeleteRows("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", newElementIds);
+            await DeleteRows("HWS_APP_VIDEO_STUDIO_ASSETS", newAssetIds);
+            await Db(Actions.Get().Provider().Database().DeleteRecordById,
                 new DeleteRecordByIdModel { Collection = "HWS_APP_VIDEO_STUDIO_BRAND_KITS", Id = newKitId });
             throw;
         }
 
-        return Abstractions.Core.SuccessCodes.Get().VideoStudioApp().BRAND_KIT_DUPLICATED.GetAPIResult(
+        return SuccessCodes.Get().VideoStudioApp().BRAND_KIT_DUPLICATED.GetAPIResult(
             new Dictionary<string, object?> { ["Id"] = newKitId }
         );
     });

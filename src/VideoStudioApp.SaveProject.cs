@@ -20,8 +20,8 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         // A missing or blank Id creates a new project, which starts at version 1.
         if (string.IsNullOrWhiteSpace(t.Id))
         {
-            await this.RequireManager();
-            Guid ownerId = await this.RequireUser();
+            await RequireManager();
+            Guid ownerId = await RequireUser();
 
             Guid createdId = await CreateProject(t, ownerId);
             return SuccessCodes.Get().VideoStudioApp().PROJECT_SAVED

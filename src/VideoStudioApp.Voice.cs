@@ -204,9 +204,9 @@ namespace Dorravel.Workspace.App.VideoStudio
                 {
                     [nameof(ProjectRecord.Version)] = version,
                     [nameof(TimelineView.Lines)] = views,
-                    [key: "Generated"] = generated,
-                    [key: "Pending"] = views.Count(view => view["Status"] as string == "PENDING"),
-                    [key: "Failed"] = views.Count(view => view["Status"] as string == "FAILED")
+                    ["Generated"] = generated,
+                    ["Pending"] = views.Count(view => view["Status"] as string == "PENDING"),
+                    ["Failed"] = views.Count(view => view["Status"] as string == "FAILED")
                 });
             });
         }
@@ -287,7 +287,7 @@ namespace Dorravel.Workspace.App.VideoStudio
         private async Task<string?> VoiceToKeep(ProjectScope project)
         {
             // The brand kit is consulted only when the project has no voice of its own.
-            Guid? kit = Text(project.Row, nameof(Dorravel.Workspace.App.VideoStudio.Models.ProjectColumn.Voice)) is null ? GuidOf(project.Row, nameof(Dorravel.Workspace.App.VideoStudio.Models.ProjectColumn.BrandKit)) : null;
+            Guid? kit = Text(project.Row, nameof(ProjectColumn.Voice)) is null ? GuidOf(project.Row, nameof(ProjectColumn.BrandKit)) : null;
             Dictionary<string, object?>? brandKit = kit is Guid kitId ? await FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", kitId) : null;
             string? voice = brandKit is null ? null : Text(brandKit, nameof(BrandKitColumn.DefaultVoice));
             if (voice is null)

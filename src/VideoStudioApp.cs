@@ -52,7 +52,7 @@ namespace Dorravel.Workspace.App.VideoStudio
         // AddAsset — link a Media Library item (MediaId) to a project or a
         // brand kit as an image, audio file or font.
         // =========================================================================
-        public Task<Dorravel.Workspace.Abstractions.Core.APIResult> AddAsset(object obj) => Run(nameof(AddAsset), async () =>
+        public Task<APIResult> AddAsset(object obj) => Run(nameof(AddAsset), async () =>
         {
             var input = VideoStudioJson.Read<AddAssetModel>(obj) ?? new AddAssetModel();
             Guid? projectId, brandKitId;
@@ -140,7 +140,7 @@ namespace Dorravel.Workspace.App.VideoStudio
         // ListAssets — the assets of a project: its own assets plus the brand
         // kit's
         // =========================================================================
-        public Task<Dorravel.Workspace.Abstractions.Core.APIResult> ListAssets(object obj) => Run(nameof(ListAssets), async () =>
+        public Task<APIResult> ListAssets(object obj) => Run(nameof(ListAssets), async () =>
         {
             var input = VideoStudioJson.Read<ListAssetsModel>(obj) ?? new ListAssetsModel();
             var project = await RequireProject(input.ProjectId, false);
@@ -267,7 +267,7 @@ namespace Dorravel.Workspace.App.VideoStudio
             {
                 var response = await _componentContext.Actions.RunAction(new DorravelWorkspaceComponentActionRequest
                 {
-                    Action = Dorravel.Workspace.Abstractions.Core.Actions.Get().Provider().Media().Download,
+                    Action = Actions.Get().Provider().Media().Download,
                     Data = new DownloadMediaModel { Id = id },
                 });
                 // Any failed, non-file or empty response gives null, and the caller then falls
