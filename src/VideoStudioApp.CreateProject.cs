@@ -21,15 +21,15 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
     /// </summary>
     public async Task<Guid> CreateProject(SaveProjectModel input, Guid userId)
     {
-        var errorcode = ErrorCodes.Get().VideoStudioApp();
+        var errorCodes = ErrorCodes.Get().VideoStudioApp();
         var name = input.Name?.Trim() ?? "";
         // Name is trimmed first, so a name of only spaces counts as missing.
-        if (name.Length == 0) throw Fail(errorcode.REQUIRED_FIELD_MISSING, "Name");
+        if (name.Length == 0) throw Fail(errorCodes.REQUIRED_FIELD_MISSING, "Name");
         // A TemplateId that is given but matches no row fails with NOT_FOUND instead of quietly
         // creating a blank project.
         Dictionary<string, object>? template = string.IsNullOrWhiteSpace(input.TemplateId)
             ? null
-            : await FindRow("HWS_APP_VIDEO_STUDIO_TEMPLATES", ParseId(input.TemplateId, "TemplateId")) ?? throw Fail(errorcode.NOT_FOUND, "TemplateId");
+            : await FindRow("HWS_APP_VIDEO_STUDIO_TEMPLATES", ParseId(input.TemplateId, "TemplateId")) ?? throw Fail(errorCodes.NOT_FOUND, "TemplateId");
         var snapshot = template == null ? default : VideoStudioJson.ToElement(VideoStudioJson.Get(template, nameof(VideoStudioTemplate.Snapshot)));
         // A Format in the request wins over the template's. Width and Height below look this value
         // up in VideoFormats.Canvas, so it has to be one of that table's keys.
@@ -40,7 +40,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         // JSON object, then a gradient preset. A snapshot Background that is not an object is
         // ignored.
         var background = input.Background == null
-                ? snapshot.ValueKind == JsonValueKind.Object && snapshot.TryGetProperty("Background", out var branding) && branding.ValueKind == JsonValueKind.Object ? branding.GetRawText() : VideoStudioJson.Serialize(new { preset = "gradient" })
+                ? snapshot.ValueKind == JsonValueKind.Object && snapshot.TryGetProperty("Background", out var snapshotBackground) && snapshotBackground.ValueKind == JsonValueKind.Object ? snapshotBackground.GetRawText() : VideoStudioJson.Serialize(new { preset = "gradient" })
                 : JsonOrNull(input.Background.Value, "Background");
         // Same order as Background, but with no default: without a request value or an object in
         // the snapshot, Music stays null.

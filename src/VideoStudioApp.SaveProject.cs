@@ -14,16 +14,16 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
 
     public Task<APIResult> SaveProject(object? obj) => Run(nameof(SaveProject), async () =>
     {
-        SaveProjectModel? t = VideoStudioJson.Read<SaveProjectModel>(obj)
+        SaveProjectModel input = VideoStudioJson.Read<SaveProjectModel>(obj)
             ?? throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID);
 
         // A missing or blank Id creates a new project, which starts at version 1.
-        if (string.IsNullOrWhiteSpace(t.Id))
+        if (string.IsNullOrWhiteSpace(input.Id))
         {
             await RequireManager();
             Guid ownerId = await RequireUser();
 
-            Guid createdId = await CreateProject(t, ownerId);
+            Guid createdId = await CreateProject(input, ownerId);
             return SuccessCodes.Get().VideoStudioApp().PROJECT_SAVED
                 .GetAPIResult(
                     new Dictionary<string, object?>
@@ -35,66 +35,66 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
                     "");
         }
 
-        ProjectScope project = await RequireProject(t.Id);
+        ProjectScope project = await RequireProject(input.Id);
         await RequireUnlocked(project);
-        CheckVersion(project, t.Version, false);
+        CheckVersion(project, input.Version, false);
 
         Dictionary<string, object?> changes =
             new Dictionary<string, object?>();
 
         // A blank name is ignored rather than cleared, but a blank description is stored as empty.
-        string name = t.Name?.Trim() ?? "";
+        string name = input.Name?.Trim() ?? "";
         if (name.Length > 0) changes["Name"] = name;
-        if (t.Description != null)
-            changes["Description"] = t.Description.Trim();
+        if (input.Description != null)
+            changes["Description"] = input.Description.Trim();
 
         // Null leaves the brand kit unchanged, while blank or whitespace clears it.
-        if (t.BrandKitId != null)
+        if (input.BrandKitId != null)
         {
-            Guid? bkId = string.IsNullOrWhiteSpace(t.BrandKitId)
+            Guid? brandKitId = string.IsNullOrWhiteSpace(input.BrandKitId)
                 ? null
-                : await RequireBrandKitId(t.BrandKitId);
-            changes["BrandKit"] = bkId;
+                : await RequireBrandKitId(input.BrandKitId);
+            changes["BrandKit"] = brandKitId;
             // Also fires when the kit is cleared to null, so the voice can change without the
             // caller sending one.
-            if (bkId != GuidOf(project.Row, "BrandKit"))
+            if (brandKitId != GuidOf(project.Row, "BrandKit"))
             {
                 string? autoVoice = await VoiceToKeep(project);
                 if (autoVoice != null) changes["Voice"] = autoVoice;
             }
         }
 
-        if (!string.IsNullOrWhiteSpace(t.Format))
+        if (!string.IsNullOrWhiteSpace(input.Format))
         {
-            string key = NormalizeFormat(t.Format);
+            string key = NormalizeFormat(input.Format);
             changes["Format"] = key;
             changes["Width"] = VideoFormats.Canvas[key].Item1;
             changes["Height"] = VideoFormats.Canvas[key].Item2;
         }
-        if (t.Fps != null)
-            changes["Fps"] = NormalizeFps(t.Fps);
-        if (t.Background is JsonElement bg)
-            changes["Background"] = JsonOrNull(bg, "Background");
-        if (t.Music is JsonElement mu)
-            changes["Music"] = JsonOrNull(mu, "Music");
-        if (t.Voice != null)
+        if (input.Fps != null)
+            changes["Fps"] = NormalizeFps(input.Fps);
+        if (input.Background is JsonElement background)
+            changes["Background"] = JsonOrNull(background, "Background");
+        if (input.Music is JsonElement music)
+            changes["Music"] = JsonOrNull(music, "Music");
+        if (input.Voice != null)
         {
             // Runs after the brand-kit step, so an explicit voice overwrites any voice chosen
             // there.
             changes["Voice"] = await CheckedVoice(
-                t.Voice, Text(project.Row, "Voice"));
+                input.Voice, Text(project.Row, "Voice"));
         }
-        if (t.IsActive != null)
+        if (input.IsActive != null)
         {
             // An unchanged active flag skips the manager check and adds no change.
-            if (t.IsActive.Value != project.IsActive)
+            if (input.IsActive.Value != project.IsActive)
             {
                 if (!project.IsManager)
                 {
                     throw Fail(
                         ErrorCodes.Get().VideoStudioApp().PROJECT_ACCESS_DENIED);
                 }
-                changes["IsActive"] = t.IsActive.Value;
+                changes["IsActive"] = input.IsActive.Value;
             }
         }
 

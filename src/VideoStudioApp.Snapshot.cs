@@ -63,16 +63,14 @@ namespace Dorravel.Workspace.App.VideoStudio
                 var elements = new List<Row>();
                 foreach (var clip in timeline.ClipsOf(RowId(scene)))
                 {
-                    Guid id = RowId(clip);
-
-                    string cId = id.ToString();
-                    string cType = Text(clip, "Type") ?? "";
+                    string clipId = RowId(clip).ToString();
+                    string clipType = Text(clip, "Type") ?? "";
 
                     var props = VideoStudioJson.ToElement(VideoStudioJson.Get(clip, "Props"));
-                    var In = VideoStudioJson.ToElement(VideoStudioJson.Get(clip, "In"));
-                    var Out = VideoStudioJson.ToElement(VideoStudioJson.Get(clip, "Out"));
+                    var inAnimation = VideoStudioJson.ToElement(VideoStudioJson.Get(clip, "In"));
+                    var outAnimation = VideoStudioJson.ToElement(VideoStudioJson.Get(clip, "Out"));
 
-                    ValidateElement(cType, props, In, Out, cId, assets, problems, false);
+                    ValidateElement(clipType, props, inAnimation, outAnimation, clipId, assets, problems, false);
                     CollectAssetIds(props, referenced);
 
                     if (props.ValueKind == JsonValueKind.Object)
@@ -98,27 +96,27 @@ namespace Dorravel.Workspace.App.VideoStudio
                         }
                     }
 
-                    usesLogo |= cType == "logo";
+                    usesLogo |= clipType == "logo";
 
                     // Clip times are stored relative to their scene. For example, a scene starting
                     // at 12 with a clip from 1.5 to 4 becomes 13.5 to 16.
                     double absStart = sceneStart + Num(clip, "Start", 0);
                     double absEnd = sceneStart + Num(clip, "End", 0);
 
-                    CheckPropTimes(cType, props, absStart, absEnd, cId, problems);
+                    CheckPropTimes(clipType, props, absStart, absEnd, clipId, problems);
 
                     var element = props.ValueKind == JsonValueKind.Object
                         ? (Row)VideoStudioJson.ToClr(props)
                         : new Row();
 
-                    element["id"] = cId;
-                    element["type"] = cType;
+                    element["id"] = clipId;
+                    element["type"] = clipType;
                     element["track"] = Int(clip, "Track", 0);
                     element["start"] = Sec(absStart);
                     element["end"] = Sec(absEnd);
 
-                    element["in"] = AbsoluteAnimation(In, sceneStart, absStart);
-                    var absoluteOut = AbsoluteAnimation(Out, sceneStart, null);
+                    element["in"] = AbsoluteAnimation(inAnimation, sceneStart, absStart);
+                    var absoluteOut = AbsoluteAnimation(outAnimation, sceneStart, null);
                     // The copied props may already hold "in" or "out" keys. Setting or removing
                     // both keys here means only the resolved animations reach the document, and a
                     // null one is omitted rather than written as null.
@@ -143,9 +141,9 @@ namespace Dorravel.Workspace.App.VideoStudio
                 });
             }
 
-            string? project_voice = Text(project.Row, "Voice");
-            string? brand_voice = brandKitRow == null ? null : Text(brandKitRow, "DefaultVoice");
-            string? uservoice = project_voice ?? brand_voice;
+            string? projectVoice = Text(project.Row, "Voice");
+            string? brandVoice = brandKitRow == null ? null : Text(brandKitRow, "DefaultVoice");
+            string? fallbackVoice = projectVoice ?? brandVoice;
 
             int voicePending = 0;
             var voice = new List<Row>();
@@ -157,12 +155,10 @@ namespace Dorravel.Workspace.App.VideoStudio
 
             foreach (var line in voiceLines)
             {
-                Guid id = RowId(line);
-
-                string lineId = id.ToString();
+                string lineId = RowId(line).ToString();
                 // The voice falls back from the line, to the project, to the brand kit's
                 // DefaultVoice.
-                string? lineVoice = Text(line, "Voice") ?? uservoice;
+                string? lineVoice = Text(line, "Voice") ?? fallbackVoice;
                 bool isAssetVoice = IsAssetLine(line);
 
                 if (lineVoice == null && !isAssetVoice)
@@ -203,20 +199,20 @@ namespace Dorravel.Workspace.App.VideoStudio
             }
 
             var music = VideoStudioJson.Get(project.Row, "Music");
-            var musicEl = VideoStudioJson.ToElement(music);
-            if (musicEl.ValueKind == JsonValueKind.Object)
+            var musicElement = VideoStudioJson.ToElement(music);
+            if (musicElement.ValueKind == JsonValueKind.Object)
             {
-                CheckMusicNumber(musicEl, "volumeDb", double.MinValue, double.MaxValue, problems);
+                CheckMusicNumber(musicElement, "volumeDb", double.MinValue, double.MaxValue, problems);
                 // duckDb is capped at 0, and attack and release must stay within 0 to 10.
-                CheckMusicNumber(musicEl, "duckDb", double.MinValue, 0, problems);
-                CheckMusicNumber(musicEl, "duckAttack", 0, 10, problems);
-                CheckMusicNumber(musicEl, "duckRelease", 0, 10, problems);
+                CheckMusicNumber(musicElement, "duckDb", double.MinValue, 0, problems);
+                CheckMusicNumber(musicElement, "duckAttack", 0, 10, problems);
+                CheckMusicNumber(musicElement, "duckRelease", 0, 10, problems);
 
-                string? preset = VideoStudioJson.Prop(musicEl, "preset");
+                string? preset = VideoStudioJson.Prop(musicElement, "preset");
                 if (preset != null && !MusicPresets.Contains(preset))
                     problems.Add($"music: unknown preset '{preset}'");
 
-                string? assetId = VideoStudioJson.Prop(musicEl, "assetId");
+                string? assetId = VideoStudioJson.Prop(musicElement, "assetId");
                 if (assetId != null)
                 {
                     if (!Guid.TryParse(assetId, out Guid id) || assets.GetValueOrDefault(id) != "AUDIO")
@@ -228,11 +224,11 @@ namespace Dorravel.Workspace.App.VideoStudio
 
             // With no background set, the gradient preset is both validated and written into the
             // document.
-            var bg = VideoStudioJson.Get(project.Row, "Background") ?? new Row { ["preset"] = "gradient" };
-            string? bgType = VideoStudioJson.Prop(VideoStudioJson.ToElement(bg), "preset");
+            var background = VideoStudioJson.Get(project.Row, "Background") ?? new Row { ["preset"] = "gradient" };
+            string? backgroundPreset = VideoStudioJson.Prop(VideoStudioJson.ToElement(background), "preset");
 
-            if (bgType != null && !BackgroundPresets.Contains(bgType))
-                problems.Add($"background: unknown preset '{bgType}'");
+            if (backgroundPreset != null && !BackgroundPresets.Contains(backgroundPreset))
+                problems.Add($"background: unknown preset '{backgroundPreset}'");
 
             var brandSection = BrandSection(brandKitRow, assets, referenced, problems);
 
@@ -313,7 +309,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                         ["duration"] = Sec(total)
                     },
                     ["brand"] = brandSection,
-                    ["background"] = bg,
+                    ["background"] = background,
                     ["scenes"] = scenes,
                     ["audio"] = new Row
                     {

@@ -378,8 +378,8 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
                 // The kit's primary logo cannot stop being one: the kit would point at an
                 // image that is no longer a logo.
                 var kitId = GuidOf(asset, "BrandKit");
-                if (type is null && kitId.HasValue && await FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", kitId.Value) is { } otherKit
-                    && GuidOf(otherKit, "LogoAsset") == RowId(asset))
+                if (type is null && kitId.HasValue && await FindRow("HWS_APP_VIDEO_STUDIO_BRAND_KITS", kitId.Value) is { } kit
+                    && GuidOf(kit, "LogoAsset") == RowId(asset))
                 {
                     throw Fail(ErrorCodes.Get().VideoStudioApp().ASSET_IN_USE, "the kit's primary logo");
                 }
@@ -476,10 +476,10 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
         }
 
         // The kit's motion elements whose props mention the asset.
-        var templates = (await Query("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", [Eq("BrandKit", kitId)]))
+        var elements = (await Query("HWS_APP_VIDEO_STUDIO_MOTION_ELEMENTS", [Eq("BrandKit", kitId)]))
             .Where(element => Uses(VideoStudioJson.Get(element, "Props"), text))
             .ToList();
-        if (templates.Count > 0) return "the motion element " + Text(templates[0], "Name");
+        if (elements.Count > 0) return "the motion element " + Text(elements[0], "Name");
 
         var projects = new List<string>();
         // Projects with DeletedOn set no longer hold the asset.

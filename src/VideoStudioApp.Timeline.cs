@@ -169,7 +169,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
                 double start = scene.Start ?? cursor;
                 // With neither End nor Duration, End becomes -1 so the check below rejects the
                 // scene. Example: previous scene ends at 8, no Start, Duration 4, giving 8 to 12.
-                double end = scene.End ?? (scene.Duration is { } sceneForDuration ? start + sceneForDuration : -1);
+                double end = scene.End ?? (scene.Duration is { } sceneDuration ? start + sceneDuration : -1);
                 string where = $"scene {s + 1}"
                     + (string.IsNullOrWhiteSpace(scene.Name) ? "" : " (" + scene.Name!.Trim() + ")");
                 if (start < 0 || end <= start)

@@ -33,9 +33,9 @@ namespace Dorravel.Workspace.App.VideoStudio
                 List<VoiceLineInput> lines = input.Lines ?? throw Fail(ErrorCodes.Get().VideoStudioApp().REQUIRED_FIELD_MISSING, nameof(input.Lines));
 
                 /* Validate the whole batch before the first write. */
-                Timeline p = await LoadTimeline(project.Id);
-                HashSet<Guid> scenes = p.Scenes.Select(RowId).ToHashSet();
-                Dictionary<Guid, Dictionary<string, object?>> storedLines = p.Lines.ToDictionary(RowId);
+                Timeline timeline = await LoadTimeline(project.Id);
+                HashSet<Guid> scenes = timeline.Scenes.Select(RowId).ToHashSet();
+                Dictionary<Guid, Dictionary<string, object?>> storedLines = timeline.Lines.ToDictionary(RowId);
                 string? projectVoice = await ProjectVoice(project);
                 Func<string, string> spoken = await ProjectPronouncer(project.Row);
                 for (int i = 0; i < lines.Count; i++)
@@ -87,7 +87,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                     // kept.Add matches a stored row only on its first mention, so a repeated id
                     // later in the batch is inserted as a new line rather than updating the same
                     // row twice.
-                    Dictionary<string, object?>? existing = Guid.TryParse(line.Id, out Guid lineId) && storedLines.TryGetValue(lineId, out Dictionary<string, object?>? stored1) && kept.Add(lineId) ? stored1 : null;
+                    Dictionary<string, object?>? existing = Guid.TryParse(line.Id, out Guid lineId) && storedLines.TryGetValue(lineId, out Dictionary<string, object?>? storedLine) && kept.Add(lineId) ? storedLine : null;
                     /* Timing first: a line dubbed from an asset takes that asset's length without waiting on synthesis; an asset line
                      * the caller did not name an asset for again keeps its own asset. */
                     Guid? sourceAsset = !string.IsNullOrEmpty(line.AudioAssetId) ? Guid.Parse(line.AudioAssetId!)
@@ -184,12 +184,12 @@ namespace Dorravel.Workspace.App.VideoStudio
                 // The flag here is the second element recorded in order, true where the caller
                 // gave no Start. Those lines are moved to the cursor; lines with an explicit Start
                 // keep it but still advance the cursor.
-                foreach ((Guid id, bool usesAsset) in order)
+                foreach ((Guid id, bool auto) in order)
                 {
                     Dictionary<string, object?> stored = await FindRow("HWS_APP_VIDEO_STUDIO_VOICE_LINES", id);
                     // The 0.0005 tolerance skips a write when the stored start already equals the
                     // cursor.
-                    if (usesAsset && Math.Abs(Num(stored, nameof(VoiceLineColumn.Start), 0) - cursor) > 0.0005)
+                    if (auto && Math.Abs(Num(stored, nameof(VoiceLineColumn.Start), 0) - cursor) > 0.0005)
                     {
                         await Update("HWS_APP_VIDEO_STUDIO_VOICE_LINES", id, new Dictionary<string, object?> { [nameof(VoiceLineColumn.Start)] = Sec(cursor) });
                         stored[nameof(VoiceLineColumn.Start)] = Sec(cursor);

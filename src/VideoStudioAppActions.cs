@@ -359,9 +359,9 @@ namespace Dorravel.Workspace.App.VideoStudio
                     }
 
                     // Three attempts and the render is failed, not retried forever.
-                    var give_up = Int(job, "Attempts", 0) >= 3;
+                    var giveUp = Int(job, "Attempts", 0) >= 3;
                     Dictionary<string, object?> patch;
-                    if (!give_up)
+                    if (!giveUp)
                     {
                         // Back in the queue with no back-off.
                         patch = new Dictionary<string, object?>
@@ -387,8 +387,8 @@ namespace Dorravel.Workspace.App.VideoStudio
                     await Update("HWS_APP_VIDEO_STUDIO_RENDER_JOBS", RowId(job), patch);
                     // The worker is read from the row as it was before the patch cleared it.
                     _logger.LogWarning("[VideoStudio] Render {Job} lost its worker {Worker}; {Outcome}",
-                        RowId(job), Text(job, "Worker"), give_up ? "failed" : "back in the queue");
-                    if (give_up) failed++; else requeued++;
+                        RowId(job), Text(job, "Worker"), giveUp ? "failed" : "back in the queue");
+                    if (giveUp) failed++; else requeued++;
                     // Re-read so that subscribers see the row as stored, not the partial patch.
                     await Publish(await FindRow("HWS_APP_VIDEO_STUDIO_RENDER_JOBS", RowId(job)));
                 }
