@@ -250,7 +250,7 @@ namespace Dorravel.Workspace.App.VideoStudio
         private static int NormalizeFps(int? fps)
         {
             // A missing rate defaults to 30 without being checked against AllowedFps.
-            if (fps is null) return 30;
+            if (fps is null) return VideoFormats.DefaultFps;
             if (!VideoFormats.AllowedFps.Contains(fps.Value)) throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID, "Fps");
             return fps.Value;
         }

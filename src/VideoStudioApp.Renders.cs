@@ -203,9 +203,8 @@ public partial class VideoStudioApp
     if (!string.IsNullOrWhiteSpace(input.OutputBase64))
       output = DecodeBase64(input.OutputBase64, "OutputBase64");
     else throw Fail(ErrorCodes.Get().VideoStudioApp().REQUIRED_FIELD_MISSING, "OutputBase64");
-    // 209715200 bytes is 200 × 1024 × 1024, the "200 MB" in the message, measured on the decoded
-    // bytes.
-    if (output.Length > 209715200) throw Fail(ErrorCodes.Get().VideoStudioApp().ASSET_TOO_LARGE, "200 MB");
+    // RenderRules.OutputMaxBytes is the "200 MB" in the message, measured on the decoded bytes.
+    if (output.Length > RenderRules.OutputMaxBytes) throw Fail(ErrorCodes.Get().VideoStudioApp().ASSET_TOO_LARGE, "200 MB");
 
     // A still must be a PNG or JPEG and every other render an MP4; the bytes decide, not the worker.
     var isMp4 = output.Length >= 12 && Encoding.ASCII.GetString(output, 4, 4) == "ftyp"; // 12 = smallest acceptable box, ftyp + brand
@@ -271,7 +270,7 @@ public partial class VideoStudioApp
     var step  = Blank(input.Step)?.ToUpperInvariant();
 
     // A worker that died is requeued while attempts remain; a worker that reported a bad project is not.
-    var retry = input.Retryable == true && Int(job, "Attempts") < 3;
+    var retry = input.Retryable == true && Int(job, "Attempts") < RenderRules.MaxAttempts;
     // Attempts was raised at claim, so a retryable failure requeues at 1 or 2 attempts and the
     // third is final. Requeuing clears Worker and the lease, so the old worker no longer holds the
     // job. A final failure keeps the reported step, or else the last stored one.

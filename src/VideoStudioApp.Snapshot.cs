@@ -7,6 +7,7 @@ using Dorravel.Workspace.Abstractions.Media;
 using Dorravel.Workspace.Abstractions.Platform;
 using Dorravel.Workspace.Abstractions.Providers.Database;
 using Dorravel.Workspace.Abstractions.Providers.FileSystem;
+using Dorravel.Workspace.App.VideoStudio.Constants;
 using Dorravel.Workspace.App.VideoStudio.Helpers;
 using Dorravel.Workspace.App.VideoStudio.Interfaces;
 using Microsoft.AspNetCore.Http;
@@ -283,14 +284,14 @@ namespace Dorravel.Workspace.App.VideoStudio
                     ? new Row
                     {
                         ["format"] = "mp4",
-                        ["crf"] = 28,
+                        ["crf"] = RenderRules.DraftCrf,
                         ["preset"] = "veryfast",
-                        ["scale"] = 0.5
+                        ["scale"] = RenderRules.DraftScale
                     }
                     : new Row
                     {
                         ["format"] = "mp4",
-                        ["crf"] = 18,
+                        ["crf"] = RenderRules.FinalCrf,
                         ["preset"] = "veryfast"
                     };
 
@@ -305,7 +306,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                     {
                         ["width"] = width,
                         ["height"] = height,
-                        ["fps"] = Int(project.Row, "Fps", 30),
+                        ["fps"] = Int(project.Row, "Fps", DefaultFps),
                         ["duration"] = Sec(total)
                     },
                     ["brand"] = brandSection,

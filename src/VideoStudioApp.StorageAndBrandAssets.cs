@@ -21,17 +21,17 @@ namespace Dorravel.Workspace.App.VideoStudio;
 public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
 {
     // A display name for a folder that stands for a row: the row's name, cut to
-    // MaxTermLength, or its id when it has no name.
+    // VideoStudioMedia.MaxFolderNameLength, or its id when it has no name.
     private static string FolderName(Dictionary<string, object?>? row, Guid id)
     {
         var name = row is null ? null : Text(row, "Name")?.Trim();
 
         // A blank or whitespace-only name falls back to the id.
         if (string.IsNullOrWhiteSpace(name)) return id.ToString();
-        if (name.Length <= MaxTermLength) return name;
+        if (name.Length <= VideoStudioMedia.MaxFolderNameLength) return name;
 
         // Trimmed again after the cut, since the cut can end on a space.
-        return name[..MaxTermLength].Trim();
+        return name[..VideoStudioMedia.MaxFolderNameLength].Trim();
     }
 
     /// <summary>

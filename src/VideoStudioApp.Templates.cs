@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Dorravel.Workspace.App.VideoStudio.Constants;
 using Dorravel.Workspace.App.VideoStudio.Helpers;
 using Dorravel.Workspace.App.VideoStudio.Interfaces;
 using Dorravel.Workspace.App.VideoStudio.Models;
@@ -143,7 +144,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
             ["Background"] = VideoStudioJson.Get(project.Row, "Background"),
             ["Music"] = RemapAssetIds(VideoStudioJson.Get(project.Row, "Music"), assetMap),
             ["Voice"] = Text(project.Row, "Voice"),
-            ["Fps"] = Int(project.Row, "Fps", 30),
+            ["Fps"] = Int(project.Row, "Fps", VideoFormats.DefaultFps),
             ["Assets"] = assetMap.Values.Select(id => id.ToString()).ToList(),
             ["Scenes"] = timeline.Scenes.Select(scene => new Dictionary<string, object?>
             {

@@ -42,10 +42,10 @@ namespace Dorravel.Workspace.App.VideoStudio
                 {
                     string text = lines[i].Text?.Trim() ?? "";
                     // Text is trimmed before the length check; empty text or text longer than
-                    // MaxImportTerms is rejected.
-                    if (text.Length is 0 or > MaxImportTerms)
+                    // VoiceRules.MaxTextLength is rejected.
+                    if (text.Length is 0 or > VoiceRules.MaxTextLength)
                     {
-                        throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID, $"{nameof(input.Lines)}[{i}].{nameof(VoiceLineInput.Text)}: 1 to {MaxImportTerms} characters");
+                        throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID, $"{nameof(input.Lines)}[{i}].{nameof(VoiceLineInput.Text)}: 1 to {VoiceRules.MaxTextLength} characters");
                     }
                     // A null AudioAssetId keeps whatever the stored line had, while an empty
                     // string drops the asset link, so only null lets an existing asset line skip
@@ -110,7 +110,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                     double start = line.Start ?? cursor;
                     // Lines are spaced 0.3 s apart. For example, a line starting at 0 that lasts
                     // 2.5 s puts the next open line at 2.8.
-                    cursor = start + duration + 0.3;
+                    cursor = start + duration + VoiceRules.DefaultGap;
 
                     var data = new Dictionary<string, object?>
                     {
@@ -194,7 +194,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                         await Update("HWS_APP_VIDEO_STUDIO_VOICE_LINES", id, new Dictionary<string, object?> { [nameof(VoiceLineColumn.Start)] = Sec(cursor) });
                         stored[nameof(VoiceLineColumn.Start)] = Sec(cursor);
                     }
-                    cursor = Num(stored, nameof(VoiceLineColumn.Start), 0) + Num(stored, nameof(VoiceLineColumn.Duration), 0) + 0.3;
+                    cursor = Num(stored, nameof(VoiceLineColumn.Start), 0) + Num(stored, nameof(VoiceLineColumn.Duration), 0) + VoiceRules.DefaultGap;
                     views.Add(await VoiceLineView(stored));
                 }
 

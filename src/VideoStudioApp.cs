@@ -1,6 +1,7 @@
 using Dorravel.Workspace.Abstractions.Core;
 using Dorravel.Workspace.Abstractions.Providers.Database;
 using Dorravel.Workspace.Abstractions.Providers.Media;
+using Dorravel.Workspace.App.VideoStudio.Constants;
 using Dorravel.Workspace.App.VideoStudio.Helpers;
 using Dorravel.Workspace.App.VideoStudio.Interfaces;
 using Dorravel.Workspace.App.VideoStudio.Models;
@@ -103,7 +104,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                 throw Fail(ErrorCodes.Get().VideoStudioApp().DATA_NOT_VALID, "Fonts belong to a brand kit: give BrandKitId");
             // Audio 50 MB, font 10 MB, everything else 20 MB. The error detail reads, e.g., "50
             // MB" (52,428,800 / 1,048,576).
-            var libraryMax = libraryInfo.Kind == "AUDIO" ? 50L * 1024 * 1024 : libraryInfo.Kind == "FONT" ? 10L * 1024 * 1024 : 20L * 1024 * 1024;
+            var libraryMax = libraryInfo.Kind == "AUDIO" ? AssetRules.AudioMaxBytes : libraryInfo.Kind == "FONT" ? AssetRules.FontMaxBytes : AssetRules.ImageMaxBytes;
             if (librarySize > libraryMax)
                 throw Fail(ErrorCodes.Get().VideoStudioApp().ASSET_TOO_LARGE, $"{libraryMax / (1024 * 1024)} MB");
             // Path.GetFileName drops any directory part of a caller-given or library name.

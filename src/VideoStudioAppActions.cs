@@ -132,8 +132,8 @@ namespace Dorravel.Workspace.App.VideoStudio
                 // Attempts counts failures of this step. For example, a row with Attempts 2 fails
                 // a third time, reaches 3 and is fatal.
                 var attempts = Int(job, "Attempts", 0) + 1;
-                var fatal = attempts >= 3 || IsFatalVoiceError(exception);
-                _logger.LogWarning("[VideoStudio] Voice step of render {Job} failed ({Attempt}/{Max}): {Reason}", jobId, attempts, 3, reason);
+                var fatal = attempts >= VoiceRules.Attempts || IsFatalVoiceError(exception);
+                _logger.LogWarning("[VideoStudio] Voice step of render {Job} failed ({Attempt}/{Max}): {Reason}", jobId, attempts, VoiceRules.Attempts, reason);
                 var failure = new Dictionary<string, object?>
                 {
                     ["Snapshot"] = VideoStudioJson.Serialize(snapshot),
@@ -359,7 +359,7 @@ namespace Dorravel.Workspace.App.VideoStudio
                     }
 
                     // Three attempts and the render is failed, not retried forever.
-                    var giveUp = Int(job, "Attempts", 0) >= 3;
+                    var giveUp = Int(job, "Attempts", 0) >= RenderRules.MaxAttempts;
                     Dictionary<string, object?> patch;
                     if (!giveUp)
                     {
