@@ -402,7 +402,7 @@ public partial class VideoStudioApp : DorravelWorkspaceAppBase, IVideoStudioApp
             await Update("HWS_APP_VIDEO_STUDIO_ASSETS", RowId(asset), data);
 
         // The row is read again so the response shows what was stored.
-        var view = AssetView(await FindRow("HWS_APP_VIDEO_STUDIO_ASSETS", RowId(asset))!) !;
+        var view = AssetView((await FindRow("HWS_APP_VIDEO_STUDIO_ASSETS", RowId(asset)))!);
 
         view["Url"] = await TryMintUrl(Text(asset, "ObjectKey"));
 

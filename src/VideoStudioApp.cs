@@ -196,7 +196,7 @@ namespace Dorravel.Workspace.App.VideoStudio
             var objectKey = await StoreObject(bytes, info.MimeType, projectId, brandKitId, folder);
             // With no file name, the label is the object key plus the lower-cased format.
             var fileLabel = string.IsNullOrWhiteSpace(fileName) ? objectKey + "." + info.Format.ToLowerInvariant() : fileName;
-            var assetId = await Insert("HWS_APP_VIDEO_STUDIO_ASSETS", new Dictionary<string, object>
+            return await Insert("HWS_APP_VIDEO_STUDIO_ASSETS", new Dictionary<string, object>
             {
                 ["Project"] = projectId,
                 ["BrandKit"] = brandKitId,
@@ -216,7 +216,6 @@ namespace Dorravel.Workspace.App.VideoStudio
                 ["FontFamily"] = info.FontFamily,
                 ["FontStyle"] = info.FontStyle,
             }, userId);
-            return assetId;
         }
 
         // An asset id belongs to the project when it is the project's own asset

@@ -286,15 +286,6 @@ namespace Dorravel.Workspace.App.VideoStudio
             }
         }
 
-        // ------------------------------------------------------------------
-        // Schema evolution.
-        //
-        // Collections missing from the install are created from their
-        // definition files, and columns missing from existing collections are
-        // added. Every step is idempotent: an existing collection or column
-        // is left as it is.
-        // ------------------------------------------------------------------
-
         /// <summary>
         /// Requeues renders whose worker stopped renewing its lease, and
         /// synthesises a bounded number of queued voice steps.
@@ -400,6 +391,15 @@ namespace Dorravel.Workspace.App.VideoStudio
                 SweepGate.Release();
             }
         }
+
+        // ------------------------------------------------------------------
+        // Schema evolution.
+        //
+        // Collections missing from the install are created from their
+        // definition files, and columns missing from existing collections are
+        // added. Every step is idempotent: an existing collection or column
+        // is left as it is.
+        // ------------------------------------------------------------------
 
         private void StartSchemaUpgrade()
         {
